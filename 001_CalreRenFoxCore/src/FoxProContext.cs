@@ -1,0 +1,57 @@
+using System;
+using System.Reflection;
+
+namespace CalreRen.FoxCore
+{
+    public abstract class FoxProContext
+    {
+        protected object _foxApp;
+        protected System.Type _type;
+
+        protected void ExecuteVoidMethod(string cMethod, object[] parameters = null)
+        {
+            try
+            {
+                var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.InvokeMethod;
+                _type.InvokeMember(cMethod, flags, null, _foxApp, parameters);
+            }
+            catch (Exception)
+            {
+            }
+        }
+        protected object ExecuteMethod(string cMethod, object[] parameters = null)
+        {
+            try
+            {
+                var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.InvokeMethod;
+                return _type.InvokeMember(cMethod, flags, null, _foxApp, parameters);
+            }
+            catch (Exception ex)
+            {
+                throw new Exception($"Error: {ex.Message}");
+            }
+
+        }
+    }
+
+    // Interfaces adicionales
+    public interface ILicenseService
+    {
+        PatreonTier Tier { get; }
+        int MaxDailyTasks { get; }
+        int DailyTaskCount { get; }
+        DateTime LastTaskReset { get; }
+        System.Threading.Tasks.Task<bool> ValidateLicense();
+        bool CanProcessTask();
+        void IncrementTaskCount();
+    }
+
+    public interface IVFPApplication
+    {
+        void SetVar(string varName, object value);
+        object Eval(string expression);
+        void DoCmd(string command);
+        void Quit();
+        object GetInstance();
+    }
+}

@@ -1,0 +1,11 @@
+namespace FoxServer
+{
+    /// <summary>
+    /// Login credentials body.
+    /// </summary>
+    public class LoginRequest
+    {
+        public string UserName { set; get; }
+        public string Password { set; get; }
+    }
+}
