@@ -7,6 +7,57 @@ namespace CalreRen.FoxCore
     {
         private bool _isDllMode;
 
+        /// <summary>
+        /// Late-bound wrapper: a null context starts a new VFP 9 instance, any other context is
+        /// used as it is.
+        /// </summary>
+        public VFP9Application(object context, bool isDllMode)
+        {
+            _isDllMode = isDllMode;
+            _foxApp = context ?? new Interop.vfp9.FoxApplicationClass();
+            _type = _foxApp.GetType();
+        }
+
+        public void SetVar(string varName, object value)
+        {
+            ExecuteVoidMethod("SetVar", new object[] { varName, value });
+        }
+
+        public object Eval(string expression)
+        {
+            return ExecuteMethod("Eval", new object[] { expression });
+        }
+
+        public void DoCmd(string command)
+        {
+            ExecuteVoidMethod("DoCmd", new object[] { command });
+        }
+
+        /// <summary>
+        /// Same shutdown sequence as the other wrappers, and a no-op once the field is null.
+        /// </summary>
+        public void Quit()
+        {
+            if (_foxApp == null) return;
+            try
+            {
+                DoCmd("CLEAR ALL");
+                DoCmd("CLOSE ALL");
+                DoCmd("CLOSE DATABASES ALL");
+                DoCmd("QUIT");
+            }
+            catch (System.Runtime.InteropServices.COMException)
+            {
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(_foxApp);
+            }
+            finally
+            {
+                _foxApp = null;
+                System.GC.Collect();
+                System.GC.WaitForPendingFinalizers();
+            }
+        }
+
         public object GetInstance()
         {
             return _foxApp;

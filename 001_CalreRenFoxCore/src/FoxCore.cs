@@ -832,6 +832,14 @@ namespace CalreRen.FoxCore
 
         private void LogError(string error)
         {
+            try
+            {
+                System.IO.File.AppendAllText(System.IO.Path.Combine(WorkingDirectory, "FoxCore.log"),
+                    $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {error}{Environment.NewLine}");
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 }
