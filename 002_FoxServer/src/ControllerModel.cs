@@ -219,4 +219,60 @@ namespace FoxServer
             }
         }
     }
+
+    /// <summary>
+    /// The backend's application lifecycle class: created like a controller, told when the server
+    /// starts (OnStartup) and, once, when it stops (OnShutdown).
+    /// </summary>
+    public class ApplicationLifecycle
+    {
+        private ControllerInstance _controller;
+        private bool _enabled;
+        private bool _shutdownDone;
+
+        public ApplicationLifecycle(System.Reflection.Assembly assembly, string @namespace, string className, string workingDir, LoggingConfig loggingConfig, bool enabled)
+        {
+            _controller = new ControllerInstance(assembly, @namespace, className, workingDir, loggingConfig, className);
+            _enabled = enabled;
+        }
+
+        public void ExecuteStartup()
+        {
+            Invoke("OnStartup");
+        }
+
+        public void SetServerStopping()
+        {
+            if (_shutdownDone)
+            {
+                return;
+            }
+            _shutdownDone = true;
+            Invoke("OnShutdown");
+            _controller.SetServerStopping();
+        }
+
+        public void ReleaseComObject()
+        {
+            _controller.ReleaseComObject();
+        }
+
+        private void Invoke(string method)
+        {
+            if (!_enabled)
+            {
+                return;
+            }
+
+            object? instance = _controller.Instance;
+            var methodInfo = instance?.GetType().GetMethod(method);
+            if (methodInfo == null)
+            {
+                Logger.LogWarning($"{method} not found in the application lifecycle class");
+                return;
+            }
+            Logger.LogInfo($"Running ApplicationLifecycle.{method}");
+            methodInfo.Invoke(instance, null);
+        }
+    }
 }

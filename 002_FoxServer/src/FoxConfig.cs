@@ -104,3 +104,128 @@ namespace FoxServer
         public string Format { get; set; }
     }
 }
+
+namespace FoxServer
+{
+    /// <summary>
+    /// Configuration class for hot reload of an api server's backend
+    /// </summary>
+    public class HotReloadConfig
+    {
+        [Newtonsoft.Json.JsonProperty("enabled")]
+        public bool Enabled { get; set; } = false;
+
+        [Newtonsoft.Json.JsonProperty("debouncems")]
+        public int DebounceMs { get; set; } = 500;
+
+        [Newtonsoft.Json.JsonProperty("maxretries")]
+        public int MaxRetries { get; set; } = 3;
+
+        [Newtonsoft.Json.JsonProperty("retrydelayms")]
+        public int RetryDelayMs { get; set; } = 1000;
+
+        [Newtonsoft.Json.JsonProperty("requesttimeoutms")]
+        public int RequestTimeoutMs { get; set; } = 30000;
+
+        [Newtonsoft.Json.JsonProperty("cleanupoldshadows")]
+        public bool CleanupOldShadows { get; set; } = true;
+
+        [Newtonsoft.Json.JsonProperty("logverbose")]
+        public bool LogVerbose { get; set; } = false;
+
+        [Newtonsoft.Json.JsonProperty("notifyclients")]
+        public bool NotifyClients { get; set; } = false;
+    }
+
+    /// <summary>
+    /// Configuration class for the backend's application lifecycle class
+    /// </summary>
+    public class LifecycleConfig
+    {
+        [Newtonsoft.Json.JsonProperty("enabled")]
+        public bool Enabled { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("classname")]
+        public string ClassName { get; set; }
+    }
+
+    /// <summary>
+    /// Configuration class for the server status section
+    /// </summary>
+    public class ServerStatusConfig
+    {
+    }
+
+    /// <summary>
+    /// Configuration class for webhooks middleware
+    /// </summary>
+    public class WebhookConfig
+    {
+        [Newtonsoft.Json.JsonProperty("enabled")]
+        public bool Enabled { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("queue")]
+        public WebhookQueueConfig Queue { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("logger")]
+        public WebhookLoggerConfig Logger { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("subscribers")]
+        public System.Collections.Generic.List<WebhookSubscriber> Subscribers { get; set; }
+    }
+
+    public class WebhookQueueConfig
+    {
+        [Newtonsoft.Json.JsonProperty("workers")]
+        public int Workers { get; set; } = 1;
+
+        [Newtonsoft.Json.JsonProperty("path")]
+        public string Path { get; set; }
+    }
+
+    public class WebhookLoggerConfig
+    {
+        [Newtonsoft.Json.JsonProperty("enabled")]
+        public bool Enabled { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("path")]
+        public string Path { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("retentiondays")]
+        public int RetentionDays { get; set; }
+    }
+
+    /// <summary>
+    /// A webhook receiver. Secret is encrypted with SecurityHelper; Timeout is in seconds and
+    /// Backoff lists the retry delays in seconds. Events names the backend procedures that fire it.
+    /// </summary>
+    public class WebhookSubscriber
+    {
+        [Newtonsoft.Json.JsonProperty("id")]
+        public string Id { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("name")]
+        public string Name { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("url")]
+        public string Url { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("secret")]
+        public string Secret { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("headers")]
+        public System.Collections.Generic.Dictionary<string, string> Headers { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("timeout")]
+        public int Timeout { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("retries")]
+        public int Retries { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("backoff")]
+        public int[] Backoff { get; set; }
+
+        [Newtonsoft.Json.JsonProperty("events")]
+        public System.Collections.Generic.List<string> Events { get; set; }
+    }
+}

@@ -17,6 +17,11 @@ namespace FoxServer
 		private static string _patreonUrl = "http://www.subscription-tiers.example";
  		private static bool _isStopping = false;
 
+        public static void Main(string[] args)
+        {
+            Start(args).GetAwaiter().GetResult();
+        }
+
         public static async Task Start(string[] args)
         {      
             try

@@ -134,4 +134,26 @@ namespace FoxServer
             return $"{host}:{port}:{httpMethod}:{url}";
         }
     }
+
+    /// <summary>
+    /// A cached route match with its route parameters and sliding expiry.
+    /// </summary>
+    public class RouteCacheItem
+    {
+        public RouteMatch Route { get; private set; }
+        public Dictionary<string, string> Parameters { get; private set; }
+        public DateTime ExpirationTime { get; private set; }
+
+        public RouteCacheItem(RouteMatch route, Dictionary<string, string> parameters, int minutes)
+        {
+            this.Route = route;
+            this.Parameters = parameters;
+            this.Renew(minutes);
+        }
+
+        public void Renew(int minutes)
+        {
+            this.ExpirationTime = DateTime.Now.AddMinutes(minutes);
+        }
+    }
 }

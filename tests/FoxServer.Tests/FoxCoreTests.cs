@@ -53,12 +53,12 @@ namespace FoxServer.Tests
         }
 
         [Theory]
-        [InlineData(PatreonTier.Free, 5)]
-        [InlineData(PatreonTier.Symbolic, 10)]
-        [InlineData(PatreonTier.Community, 25)]
-        [InlineData(PatreonTier.Professional, 500)]
-        [InlineData(PatreonTier.Enterprise, int.MaxValue)]
-        public void DailyTaskLimitFollowsTheTier(PatreonTier tier, int limit)
+        [InlineData(CalreRen.FoxCore.PatreonTier.Free, 5)]
+        [InlineData(CalreRen.FoxCore.PatreonTier.Symbolic, 10)]
+        [InlineData(CalreRen.FoxCore.PatreonTier.Community, 25)]
+        [InlineData(CalreRen.FoxCore.PatreonTier.Professional, 500)]
+        [InlineData(CalreRen.FoxCore.PatreonTier.Enterprise, int.MaxValue)]
+        public void DailyTaskLimitFollowsTheTier(CalreRen.FoxCore.PatreonTier tier, int limit)
         {
             var license = new LicenseInfo { Tier = tier, DailyTaskCount = limit - 1 };
             Assert.Equal(limit, license.MaxDailyTasks);

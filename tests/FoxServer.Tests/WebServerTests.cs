@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace FoxServer.Tests
+{
+    [Collection("FoxServer")]
+    public class WebServerTests : IDisposable
+    {
+        private readonly string _publicDir = TestServer.TempDir();
+        private readonly int _port = TestServer.FreePort();
+        private readonly TestServer _server;
+
+        public WebServerTests()
+        {
+            File.WriteAllText(Path.Combine(_publicDir, "index.html"), "<h1>home</h1>");
+            Directory.CreateDirectory(Path.Combine(_publicDir, "docs"));
+            File.WriteAllText(Path.Combine(_publicDir, "docs", "index.html"), "<h1>docs</h1>");
+            File.WriteAllText(Path.Combine(_publicDir, "style.css"), "body { color: red; }");
+            _server = new TestServer(new
+            {
+                servers = new[]
+                {
+                    new
+                    {
+                        name = "web", active = true, type = "web", host = "localhost", port = _port,
+                        publicdir = _publicDir, lang = "en",
+                        middleware = new { logging = new { enabled = false, path = _publicDir, fileprefix = "t", format = "simple" } }
+                    }
+                }
+            });
+        }
+
+        private string Url(string path) => $"http://localhost:{_port}{path}";
+
+        [Fact]
+        public async Task ServesStaticFilesAndDirectoryIndexes()
+        {
+            var response = await _server.Client.GetAsync(Url("/style.css"));
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("text/css", response.Content.Headers.ContentType.MediaType);
+            Assert.Equal("body { color: red; }", await response.Content.ReadAsStringAsync());
+            // A second request is answered from the cache.
+            Assert.Equal("body { color: red; }", await _server.Client.GetStringAsync(Url("/style.css")));
+
+            Assert.Equal("<h1>home</h1>", await _server.Client.GetStringAsync(Url("/")));
+            Assert.Equal("<h1>docs</h1>", await _server.Client.GetStringAsync(Url("/docs/")));
+        }
+
+        [Fact]
+        public async Task MissingFileIsJson404UnlessA404PageExists()
+        {
+            var response = await _server.Client.GetAsync(Url("/nothere.txt"));
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            Assert.Equal("{\"status\":\"error\",\"message\":\"File not found\",\"data\":null}", await response.Content.ReadAsStringAsync());
+
+            File.WriteAllText(Path.Combine(_publicDir, "404.html"), "<h1>lost</h1>");
+            response = await _server.Client.GetAsync(Url("/nothere.txt"));
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            Assert.Equal("<h1>lost</h1>", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task PathClimbingOutOfThePublicFolderIs404()
+        {
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(_publicDir), "secret.txt"), "secret");
+            // Sent raw, so no client normalizes the dots away.
+            using (var client = new TcpClient("localhost", _port))
+            using (var stream = client.GetStream())
+            {
+                byte[] request = Encoding.ASCII.GetBytes($"GET /../secret.txt HTTP/1.1\r\nHost: localhost:{_port}\r\nConnection: close\r\n\r\n");
+                await stream.WriteAsync(request, 0, request.Length);
+                string answer = await new StreamReader(stream).ReadToEndAsync();
+                Assert.StartsWith("HTTP/1.1 404", answer);
+                Assert.DoesNotContain("secret", answer.Substring(answer.IndexOf("\r\n\r\n")));
+            }
+        }
+
+        [Fact]
+        public async Task CompressesWithGzipWhenAsked()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, Url("/index.html"));
+            request.Headers.Add("Accept-Encoding", "gzip");
+            var response = await _server.Client.SendAsync(request);
+            Assert.Contains("gzip", response.Content.Headers.ContentEncoding);
+            using (var gzip = new GZipStream(await response.Content.ReadAsStreamAsync(), CompressionMode.Decompress))
+            {
+                Assert.Equal("<h1>home</h1>", new StreamReader(gzip).ReadToEnd());
+            }
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+        }
+    }
+
+    [Collection("FoxServer")]
+    public class LicenseTests
+    {
+        [Fact]
+        public void UnreadableLicenseFileStopsTheStart()
+        {
+            string licenseFile = Path.Combine(TestServer.BaseDir, "FoxServer.lic");
+            File.WriteAllText(licenseFile, "not a licence");
+            try
+            {
+                Assert.Throws<LicenseException>(() => new TestServer(new { servers = new object[0] }));
+            }
+            finally
+            {
+                File.Delete(licenseFile);
+            }
+        }
+    }
+}
