@@ -63,3 +63,37 @@ namespace FoxServer.Tests
         }
     }
 }
+
+namespace FoxServer.Tests
+{
+    /// <summary>
+    /// A licence double for tests that need a tier other than the Free one of no FoxServer.lic.
+    /// </summary>
+    public class TestLicense : ILicenseService
+    {
+        public string Tier { get; set; } = "Starter";
+        public bool AllowServerStatus { get; set; }
+        public long MaxConnections { get; set; } = 100;
+        public long MaxServers { get; set; } = 5;
+        public long MaxDailyRequests { get; set; } = 100000;
+        public long DailyRequestCount { get; set; }
+        public DateTime LastRequestReset { get; set; } = DateTime.Now;
+        public bool AllowHttps { get; set; }
+        public bool AllowJwt { get; set; } = true;
+        public bool AllowWebhooks { get; set; } = true;
+        public int MaxWebhooksPerDay { get; set; } = 1000;
+        public int MaxActiveWebhooks { get; set; } = 5;
+        public int DailyWebhookCount { get; set; }
+        public int ActiveWebhooks { get; set; }
+        public bool AdvancedLogging { get; set; }
+        public bool AllowWhiteLabel { get; set; }
+        public bool PrioritySupportEnabled { get; set; }
+        public bool CustomConfigurationAllowed { get; set; }
+        public bool HasSLA { get; set; }
+
+        public void ValidateWebhookLimits(Server server) { }
+        public void ReleaseActiveWebhook() { }
+        public void RegisterWebhookUsage() { DailyWebhookCount++; }
+        public bool CanCreateWebhook() { return DailyWebhookCount < MaxWebhooksPerDay; }
+    }
+}
