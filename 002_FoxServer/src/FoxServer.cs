@@ -50,6 +50,11 @@ namespace FoxServer
                 string prefix = string.IsNullOrEmpty(server.Prefix) ? "" : server.Prefix.Trim('/') + "/";
                 server.Url = $"{(server.IsSecure ? "https" : "http")}://{server.Host}:{server.Port}/{prefix}";
                 server.LicenseAllowWhiteLabel = this._licenseService.AllowWhiteLabel;
+                if (server.PublicDir != null)
+                {
+                    // The FoxPro runtime has its own current folder, so it gets the full path.
+                    server.PublicDir = Path.GetFullPath(server.PublicDir);
+                }
 
                 if (server.Type.ToLower() == "api")
                 {

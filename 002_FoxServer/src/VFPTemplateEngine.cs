@@ -359,6 +359,11 @@ namespace FoxServer
                 SetServerPaths(server);
                 await Task.Run(() => PopulateRequestVariables(context));
                 await Task.Run(() => PopulateServerVariables(context));
+                PopulatePathVariables(context);
+                foreach (var cookie in ParseCookies(context))
+                    _currentVfpInstance.AppendEnvLine($"_COOKIE.AddPair('{EscapeVfpString(cookie.Value)}', '{EscapeVfpString(cookie.Key)}')");
+                foreach (var file in ParseUploadedFiles(context))
+                    _currentVfpInstance.AppendEnvLine($"_FILES.AddPair('{EscapeVfpString(file.Value.TempFilePath)}', '{EscapeVfpString(file.Key)}')");
             }
             catch (Exception ex)
             {

@@ -95,6 +95,44 @@ namespace FoxServer.Tests
             }
         }
 
+        [Fact]
+        public async Task TemplateWithForbiddenCommandIsRefused()
+        {
+            File.WriteAllText(Path.Combine(_publicDir, "bad.vfp"), "<% ERASE *.dbf %>");
+            var response = await _server.Client.GetAsync(Url("/bad.vfp"));
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Contains("Error processing VFP template", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task TemplateEnvironmentHoldsQueryCookiesAndPaths()
+        {
+            File.WriteAllText(Path.Combine(_publicDir, "hello.vfp"), "<h1>Hello <%= _GET.Item('name') %></h1>");
+            var console = new StringWriter();
+            TextWriter previous = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(console));
+            try
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, Url("/hello.vfp?name=Ana"));
+                request.Headers.Add("Cookie", "theme=dark");
+                var response = await _server.Client.SendAsync(request);
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("text/html", response.Content.Headers.ContentType.MediaType);
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+
+            // The stand-in runtime prints the script it is handed.
+            string script = console.ToString();
+            Assert.Contains("ProcessTemplate(cTemplate, '", script);
+            Assert.Contains("_GET.AddPair('Ana', 'name')", script);
+            Assert.Contains("_COOKIE.AddPair('dark', 'theme')", script);
+            Assert.Contains("'DOCUMENT_ROOT')", script);
+            Assert.Contains($"SET DEFAULT TO '{_publicDir}'", script);
+        }
+
         public void Dispose()
         {
             _server.Dispose();
