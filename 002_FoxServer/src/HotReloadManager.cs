@@ -433,6 +433,14 @@ namespace FoxServer
 
         private void NotifyHotReloadComplete(string serverName, bool success, string errorMessage)
         {
+            if (success)
+            {
+                Logger.LogInfo($"Hot reload notification: server '{serverName}' reloaded successfully");
+            }
+            else
+            {
+                Logger.LogError($"Hot reload notification: server '{serverName}' failed to reload: {errorMessage}");
+            }
         }
 
         public void Dispose()

@@ -237,6 +237,7 @@ namespace FoxServer
 
 		public void ClearControllerInstances()
 		{
+			this._controllerInstances.Clear();
 		}
 
 		/// <summary>

@@ -39,6 +39,16 @@ namespace FoxServer.Tests
             }
         }
 
+        /// <summary>
+        /// The running server's configuration object, for tests that change its state.
+        /// </summary>
+        public Server GetServer(string name)
+        {
+            var servers = (System.Collections.Generic.Dictionary<string, Server>)typeof(FoxServer)
+                .GetField("_servers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(_server);
+            return servers[name];
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
