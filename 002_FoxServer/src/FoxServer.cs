@@ -22,6 +22,7 @@ namespace FoxServer
         private readonly Dictionary<string, Server> _servers = new Dictionary<string, Server>();
         private readonly Dictionary<string, IMiddleware> _middlewares = new Dictionary<string, IMiddleware>();
         private readonly List<HttpListener> _listeners = new List<HttpListener>();
+        private readonly Dictionary<string, WebhookQueue> _webhookQueues = new Dictionary<string, WebhookQueue>();
         private WebRequestHandler? _webRequestHandler;
         private HotReloadManager? _hotReloadManager;
         private bool _stopped;
@@ -91,6 +92,13 @@ namespace FoxServer
 
         private void LoadApiServer(Server server)
         {
+            this._licenseService.ValidateWebhookLimits(server);
+            WebhookConfig webhooks = server.Middleware?.Webhooks;
+            if (webhooks != null && webhooks.Enabled)
+            {
+                this._webhookQueues[server.Name] = new WebhookQueue(webhooks.Queue, new WebhookMetrics(), new WebhookLogger(webhooks.Logger));
+            }
+
             if (server.HotReloadConfig.Enabled)
             {
                 string shadowPath = ShadowCopyManager.GetInstance().CreateShadowCopy(server);
@@ -234,6 +242,20 @@ namespace FoxServer
                     await new ApiRequestHandler(this._licenseService).HandleRequest(globalContext);
                 }
                 await chain.PostProcess(globalContext);
+
+                // After a successful request, each subscriber of the endpoint's procedure gets the body.
+                int status = httpResponse.StatusCode;
+                if (globalContext.CanCheckEvents && status >= 200 && status < 300 && this._webhookQueues.TryGetValue(server.Name, out WebhookQueue queue))
+                {
+                    foreach (WebhookSubscriber subscriber in server.Middleware.Webhooks.Subscribers)
+                    {
+                        if (subscriber.Events != null && subscriber.Events.Contains(routeMatch!.Endpoint.BackendProcedure) && this._licenseService.CanCreateWebhook())
+                        {
+                            this._licenseService.RegisterWebhookUsage();
+                            await queue.EnqueueWebhook(new WebhookMessage(subscriber, foxWebContext.GetResponseBody(), server));
+                        }
+                    }
+                }
             }
         }
 

@@ -18,6 +18,11 @@ namespace FoxServer
         public WebhookLogger(WebhookLoggerConfig config)
         {
             _config = config;
+            if (_config.Enabled)
+            {
+                Directory.CreateDirectory(_config.Path);
+                CleanOldLogs();
+            }
         }
 
         public async Task LogInfo(string message)

@@ -61,8 +61,8 @@ namespace FoxServer
         }
 
         /// <summary>
-        /// Returns -1 when AttemptCount is outside 1..Retries. Without a Backoff list it doubles
-        /// from 1000 and caps at 30000, so attempts 1, 2 and 6 give 1000, 2000 and 30000.
+        /// Returns -1 when AttemptCount is outside 1..Retries. The delay is in seconds: without a
+        /// Backoff list it doubles from 1 and caps at 30, so attempts 1, 2 and 6 give 1, 2 and 30.
         /// </summary>
         public int GetNextRetryDelay()
         {
@@ -73,7 +73,7 @@ namespace FoxServer
 
             if (Webhook.Backoff == null || Webhook.Backoff.Length == 0)
             {
-                return (int)Math.Min(Math.Pow(2, AttemptCount - 1) * 1000, 30000);
+                return (int)Math.Min(Math.Pow(2, AttemptCount - 1), 30);
             }
 
             // Attempts past the end of the Backoff list reuse its last entry, so for [5, 10]

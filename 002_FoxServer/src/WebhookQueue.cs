@@ -33,6 +33,7 @@ namespace FoxServer
             // Workers begin polling as soon as the object is built, so the config, metrics and
             // logger must be ready before construction.
             StartWorkers();
+            _ = StartCleanupTask();
         }
 
         public void StartWorkers()
@@ -94,9 +95,7 @@ namespace FoxServer
                     {
                         int delaySeconds = message.GetNextRetryDelay();
                         await _logger.LogInfo($"Esperando {delaySeconds} segundos antes de reintentar webhook {message.Webhook.Id} ({message.AttemptCount}/{message.Webhook.Retries})");
-                        // A configured Backoff entry is multiplied by 1000, so it is read as
-                        // seconds here, while the default curve already returns values such as
-                        // 1000 to 30000.
+                        // The delay is in seconds, from the Backoff list or the default curve.
                         await Task.Delay(delaySeconds * 1000);
                     }
 
