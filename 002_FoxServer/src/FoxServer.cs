@@ -337,7 +337,8 @@ namespace FoxServer
                 data.RouteParams[pair.Key] = pair.Value;
             }
 
-            if (body.TrimStart().StartsWith("{") || body.TrimStart().StartsWith("["))
+            char first = body.TrimStart().FirstOrDefault();
+            if (first == '{' || first == '[')
             {
                 try
                 {
@@ -361,27 +362,21 @@ namespace FoxServer
                     {
                         continue;
                     }
-                    string headers = rawPart.Substring(0, headerEnd);
                     string content = rawPart.Substring(headerEnd + 4);
                     if (content.EndsWith("\r\n"))
                     {
                         content = content.Substring(0, content.Length - 2);
                     }
 
-                    var part = new MultipartPart { ContentType = "text/plain" };
-                    foreach (string line in headers.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+                    Dictionary<string, string> headers = VFPTemplateEngine.ParseMultipartHeaders(rawPart);
+                    string disposition = headers.TryGetValue("content-disposition", out string value) ? value : "";
+                    var part = new MultipartPart
                     {
-                        if (line.StartsWith("Content-Disposition:", StringComparison.OrdinalIgnoreCase))
-                        {
-                            part.Name = line.Split(';').Select(p => p.Trim()).Where(p => p.StartsWith("name=")).Select(p => p.Substring(5).Trim('"')).FirstOrDefault();
-                            part.FileName = FoxServerHelper.ExtractFileName(line);
-                            part.IsFile = part.FileName != null;
-                        }
-                        else if (line.StartsWith("Content-Type:", StringComparison.OrdinalIgnoreCase))
-                        {
-                            part.ContentType = line.Substring("Content-Type:".Length).Trim();
-                        }
-                    }
+                        Name = disposition.Split(';').Select(p => p.Trim()).Where(p => p.StartsWith("name=")).Select(p => p.Substring(5).Trim('"')).FirstOrDefault(),
+                        FileName = FoxServerHelper.ExtractFileName(disposition),
+                        ContentType = headers.TryGetValue("content-type", out string type) ? type : "text/plain"
+                    };
+                    part.IsFile = part.FileName != null;
                     part.SetContent(latin1.GetBytes(content));
                     if (part.Name != null)
                     {

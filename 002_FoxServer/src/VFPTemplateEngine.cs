@@ -800,7 +800,7 @@ namespace FoxServer
             }
         }
 
-        private Dictionary<string, string> ParseMultipartHeaders(string part)
+        internal static Dictionary<string, string> ParseMultipartHeaders(string part)
         {
             var headers = new Dictionary<string, string>();
 

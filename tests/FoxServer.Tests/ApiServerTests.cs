@@ -117,7 +117,7 @@ namespace FoxServer.Tests
             var list = await Send(HttpMethod.Get, "/orders", token);
             Assert.Contains(list.body["data"], o => (int)o["id"] == id);
 
-            var receipt = await _server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, Url($"/orders/{id}/receipt")) { Headers = { { "Authorization", "Bearer " + token } } });
+            var receipt = (await Send(HttpMethod.Get, $"/orders/{id}/receipt", token)).response;
             Assert.Equal("text/plain", receipt.Content.Headers.ContentType.MediaType);
             Assert.Contains("Item: pen", await receipt.Content.ReadAsStringAsync());
 
@@ -158,8 +158,7 @@ namespace FoxServer.Tests
             string token = await Login(_server.Client, Url("/auth/login"));
             int id = (int)(await Send(HttpMethod.Post, "/orders", token, "{\"item\":\"cup\",\"qty\":1}")).body["data"]["id"];
 
-            var upper = await _server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, Url($"/ORDERS/{id}")) { Headers = { { "Authorization", "Bearer " + token } } });
-            Assert.Equal(HttpStatusCode.OK, upper.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Get, $"/ORDERS/{id}", token)).status);
 
             var unknown = await Send(HttpMethod.Get, "/nothing", token);
             Assert.Equal(HttpStatusCode.NotFound, unknown.status);
