@@ -40,13 +40,17 @@ namespace CalreRen.FoxCore
 		private string _workingDirectory;
         private SemaphoreSlim _notificationSemaphore = new SemaphoreSlim(1);
         private ConcurrentQueue<NotificationInfo> _notificationQueue = new ConcurrentQueue<NotificationInfo>();
-        private Dictionary<string, CancellationTokenSource> _cancellationTokens = new Dictionary<string, CancellationTokenSource>();
-        private Dictionary<string, TaskInfo> _tasks = new Dictionary<string, TaskInfo>();
+        /// <summary>
+        /// Run, its background tasks and Cancel reach these maps from different threads, so they are
+        /// concurrent dictionaries; Add still throws on a repeated id.
+        /// </summary>
+        private IDictionary<string, CancellationTokenSource> _cancellationTokens = new ConcurrentDictionary<string, CancellationTokenSource>();
+        private IDictionary<string, TaskInfo> _tasks = new ConcurrentDictionary<string, TaskInfo>();
         /// <summary>
         /// Maps each task id to its private runtime instance. It is used by Cancel and by the error
         /// paths to read the script's variables.
         /// </summary>
-        private Dictionary<string, IVFPApplication> _instances = new Dictionary<string, IVFPApplication>();
+        private IDictionary<string, IVFPApplication> _instances = new ConcurrentDictionary<string, IVFPApplication>();
         /// <summary>
         /// Default limit of 30000 ms (30 s) for each script run.
         /// </summary>
@@ -279,6 +283,7 @@ namespace CalreRen.FoxCore
                                             if (await System.Threading.Tasks.Task.WhenAny(task, System.Threading.Tasks.Task.Delay(_timeout)) != task)
                                             {
                                                 // El timeout ocurrió antes que la tarea
+                                                isCancelled = true;
                                                 Cancel(taskId, true);
                                                 taskInfo.State = TaskState.TimedOut;
                                                 taskInfo.Error = "La operación excedió el tiempo límite";
@@ -310,6 +315,7 @@ namespace CalreRen.FoxCore
                                                     if (cancelReason == "timedOut" || !cts.Token.IsCancellationRequested)
                                                     {
                                                         // Cancelada por timeout
+                                                        isCancelled = true;
                                                         taskInfo.State = TaskState.TimedOut;
                                                         taskInfo.Error = "La operación excedió el tiempo límite";
                                                         taskInfo.EndTime = DateTime.Now;
@@ -326,11 +332,20 @@ namespace CalreRen.FoxCore
                                                         await ProcessNotificationQueue();
                                                         return;
                                                     }
+                                                    // Cancelled by the user: reported by the catch below.
+                                                    linkedCts.Token.ThrowIfCancellationRequested();
                                                 }
                                                 
                                                 // Waits half a second after the script returns
                                                 // before its result is read.
                                                 System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(500));
+
+                                                // A script that set internalError is reported as Failed by
+                                                // the finally block, not as Complete.
+                                                if ((bool)instanceVFP.Eval("internalError"))
+                                                {
+                                                    return;
+                                                }
                                                 
                                                 // Tarea completada normalmente
                                                 var result = instanceVFP.Eval("__taskResult");
@@ -524,9 +539,9 @@ namespace CalreRen.FoxCore
                                 {
                                     LogError(ex.Message);
                                     // This path covers failures outside the inner try, including
-                                    // creating the instance. It reads the marker through
-                                    // _instances, so it needs the entry added just after creation.
-                                    String cancelReason=(String)_instances[taskId].Eval("taskCancelled");
+                                    // creating the instance. When creation threw there is no entry
+                                    // in _instances and no marker, so the task is reported as Failed.
+                                    String cancelReason=_instances.TryGetValue(taskId, out IVFPApplication failedInstance) ? (String)failedInstance.Eval("taskCancelled") : "";
                                     if(cancelReason=="userCancelled"){
                                         taskInfo.State = TaskState.Cancelled;
                                         taskInfo.Error = "Tarea cancelada por el usuario";
@@ -705,9 +720,11 @@ namespace CalreRen.FoxCore
 
         private async System.Threading.Tasks.Task ProcessNotificationQueue()
         {
-            // The loop drains until the queue is empty, including items that NotifyFoxPro
-            // re-queues during the loop.
-            while (_notificationQueue.TryDequeue(out var notification))
+            // Each pass delivers only the notifications queued before it started. Items that
+            // NotifyFoxPro re-queues wait for the next pass, so a host that keeps rejecting one does
+            // not hold the loop forever.
+            int pending = _notificationQueue.Count;
+            while (pending-- > 0 && _notificationQueue.TryDequeue(out var notification))
             {
                 await NotifyFoxPro(notification);
                 // Leaves 50 ms between consecutive calls into the host.
@@ -736,11 +753,15 @@ namespace CalreRen.FoxCore
 					
 					// The reason marker is written into the script's instance before the token is
 					// cancelled, so the catch blocks that read "taskCancelled" see "userCancelled"
-					// or "timedOut" rather than the initial empty string.
-					_instances[taskId].SetVar("taskCancelled", reason);
-					// Pushes an Esc keystroke into the script's instance to interrupt a running
-					// EXECSCRIPT, which the cancellation token alone cannot stop.
-					_instances[taskId].DoCmd("keyboard '{esc}'");
+					// or "timedOut" rather than the initial empty string. Before the background task
+					// has registered its instance, only the token is cancelled.
+					if (_instances.TryGetValue(taskId, out IVFPApplication instance))
+					{
+						instance.SetVar("taskCancelled", reason);
+						// Pushes an Esc keystroke into the script's instance to interrupt a running
+						// EXECSCRIPT, which the cancellation token alone cannot stop.
+						instance.DoCmd("keyboard '{esc}'");
+					}
                     _cancellationTokens[taskId].Cancel();
                     return true;
                 }
@@ -779,13 +800,16 @@ namespace CalreRen.FoxCore
         {
             // Win32_OperatingSystem is expected to return a single row, so only the first result
             // is read.
-            var searcher = new ManagementObjectSearcher("SELECT FreePhysicalmemory FROM Win32_OperatingSystem");
-            var results = searcher.Get().GetEnumerator();
-            results.MoveNext();
-            
-            var freeMemory = results.Current["FreePhysicalMemory"];
-            // La memoria viene en KB, convertimos a GB
-            return Convert.ToDouble(freeMemory) / 1024 / 1024;
+            using (var searcher = new ManagementObjectSearcher("SELECT FreePhysicalmemory FROM Win32_OperatingSystem"))
+            using (var collection = searcher.Get())
+            using (var results = collection.GetEnumerator())
+            {
+                results.MoveNext();
+
+                var freeMemory = results.Current["FreePhysicalMemory"];
+                // La memoria viene en KB, convertimos a GB
+                return Convert.ToDouble(freeMemory) / 1024 / 1024;
+            }
         }
 
         public async System.Threading.Tasks.Task NotifyProgress(string taskId, string message, double percentage)

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace CalreRen.FoxCore
 {
@@ -15,8 +16,10 @@ namespace CalreRen.FoxCore
                 var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.InvokeMethod;
                 _type.InvokeMember(cMethod, flags, null, _foxApp, parameters);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The caller sees the runtime's own error, as with the early-bound wrappers.
+                ExceptionDispatchInfo.Capture(ex.InnerException ?? ex).Throw();
             }
         }
         protected object ExecuteMethod(string cMethod, object[] parameters = null)
@@ -28,7 +31,9 @@ namespace CalreRen.FoxCore
             }
             catch (Exception ex)
             {
-                throw new Exception($"Error: {ex.Message}");
+                // InvokeMember wraps the runtime's error; its message and stack trace are kept.
+                Exception cause = ex.InnerException ?? ex;
+                throw new Exception($"Error: {cause.Message}", cause);
             }
 
         }

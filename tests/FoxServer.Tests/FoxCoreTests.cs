@@ -21,6 +21,25 @@ namespace FoxServer.Tests
             Assert.Equal(40.0, runtime.Eval("percentaget1"));
         }
 
+        [Fact]
+        public void NotificationTheHostKeepsRejectingDoesNotHoldTheQueue()
+        {
+            var foxCore = new FoxCore();
+            foxCore.SetContext(new RejectingRuntime(), 5);
+            Assert.True(foxCore.NotifyProgress("t1", "Loading", 40).Wait(5000));
+        }
+
+        /// <summary>
+        /// A host runtime whose every command fails.
+        /// </summary>
+        private class RejectingRuntime : Interop.vfp101.x64.FoxApplication
+        {
+            public bool Visible { get; set; }
+            public void DoCmd(string command) { throw new InvalidOperationException("rejected"); }
+            public void SetVar(string name, ref object value) { }
+            public object Eval(string expression) { return null; }
+        }
+
         [Theory]
         [InlineData(1, typeof(VFP9Application))]
         [InlineData(2, typeof(VFP100x86Application))]
