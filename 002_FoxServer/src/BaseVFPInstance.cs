@@ -65,30 +65,33 @@ namespace FoxServer
         public bool IsHealthy()
         {
             Logger.LogInfo("Ejecutando IsHealthy de BaseVFPInstance");
-            lock (_instanceLock)
+            try
             {
-                try
+                if (_instance == null) return false;
+
+                // Run on another task so a hung engine cannot block this check past the timeout.
+                // The task takes the lock itself, so the evaluation never runs beside another call.
+                var checkTask = System.Threading.Tasks.Task.Run(() =>
                 {
-                    if (_instance == null) return false;
-
-                    // Run on another task so a hung engine cannot block this check past the
-                    // timeout.
-                    var checkTask = System.Threading.Tasks.Task.Run(() => _instance.Eval("1+1"));
-                    var completed = checkTask.Wait(TimeSpan.FromSeconds(5));
-
-                    // On a timeout the task keeps running and the lock is released, so the next
-                    // caller may queue behind the hung call.
-                    if (!completed)
+                    lock (_instanceLock)
                     {
-                        return false;
+                        return _instance.Eval("1+1");
                     }
-                    return true;
-                }
-                catch (Exception ex)
+                });
+                var completed = checkTask.Wait(TimeSpan.FromSeconds(5));
+
+                // On a timeout the task keeps running and keeps the lock, so the next caller
+                // waits behind the hung call.
+                if (!completed)
                 {
-                    Console.WriteLine($"[HEALTH-CHECK] Instance health check failed: {ex.Message}");
                     return false;
                 }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"[HEALTH-CHECK] Instance health check failed: {ex.Message}");
+                return false;
             }
         }
 

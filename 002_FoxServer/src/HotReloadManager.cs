@@ -256,8 +256,9 @@ namespace FoxServer
                 // Phase 3.2: Create shadow copy
                 string shadowPath = _shadowManager.CreateShadowCopy(server);
 
-                // Phase 4: Load new assembly
-                Assembly newAssembly = Assembly.LoadFrom(shadowPath);
+                // Phase 4: Load new assembly. LoadFile loads this exact file even when an assembly
+                // with the same identity is already loaded; the old one stays in the process.
+                Assembly newAssembly = Assembly.LoadFile(shadowPath);
                 // Must come before the controllers and lifecycle are rebuilt, because both are
                 // created from server.Assembly and CurrentShadowPath.
                 server.UpdateAssembly(newAssembly, shadowPath);

@@ -35,7 +35,7 @@ namespace FoxServer
         {
             try
             {
-                bool isPublic = globalContext.FoxWebContext?.RouteMatch.Endpoint.IsPublic ?? false;
+                bool isPublic = globalContext.FoxWebContext?.RouteMatch.Endpoint.IsPublic ?? true;
                 
                 if (!isPublic)
                 {

@@ -10,8 +10,8 @@ using System.Threading.Tasks;
 namespace FoxServer
 {
     /// <summary>
-    /// One instance's stopwatch and correlation id are fields, so requests that overlap on the same
-    /// instance overwrite each other's timing and id.
+    /// One instance serves every request of its server, so each request's stopwatch and correlation
+    /// id are kept in its own FoxWebContext, not in fields.
     /// </summary>
     public class LoggingMiddleware : MiddlewareBase
     {
@@ -19,18 +19,20 @@ namespace FoxServer
         /// 10 MB (10 × 1024 × 1024); a log at or over this size is renamed before the next write.
         /// </summary>
         private const int MAX_LOG_SIZE = 10485760;
-        private Stopwatch _stopwatch;
-        private string? _correlationId;
+        private const string STOPWATCH_KEY = "LoggingStopwatch";
+        /// <summary>
+        /// Headers that carry credentials or session tokens; their values are not written to logs.
+        /// </summary>
+        private static readonly string[] SENSITIVE_HEADERS = { "Authorization", "Proxy-Authorization", "Cookie", "Set-Cookie" };
 
         public LoggingMiddleware(IMiddleware _next) : base(_next)
         {
-            this._stopwatch = new Stopwatch();
         }
 
         public override async Task<bool> PreProcess(GlobalContext globalContext)
         {
-            // When logging is disabled, the chain still runs, but no correlation id is captured
-            // for this request.
+            // When logging is disabled, the chain still runs, but the request is neither logged
+            // nor timed here.
             if (!globalContext.Server.Middleware.Logging.Enabled)
             {
                 if (_next != null)
@@ -40,24 +42,24 @@ namespace FoxServer
                 return true;
             }
 
-            _correlationId = globalContext.FoxWebContext!.GetCorrelationId();
+            string? correlationId = globalContext.FoxWebContext!.GetCorrelationId();
 
             try
             {
                 if (globalContext.Server.Middleware.Logging.Options.Requests)
                 {
-                    LogRequest(globalContext.HttpContext, globalContext.Server);
+                    LogRequest(globalContext.HttpContext, globalContext.Server, correlationId);
                 }
                 if (globalContext.Server.Middleware.Logging.Options.Performance)
                 {
-                    _stopwatch.Restart();
+                    globalContext.FoxWebContext.Items[STOPWATCH_KEY] = Stopwatch.StartNew();
                 }
             }
             catch (Exception ex)
             {
                 if (globalContext.Server.Middleware.Logging.Options.Errors)
                 {
-                    LogError(globalContext.HttpContext, ex, globalContext.Server);
+                    LogError(globalContext.HttpContext, ex, globalContext.Server, correlationId);
                 }
 
                 // Only some exceptions are also written to the critical log beside the executable.
@@ -83,14 +85,16 @@ namespace FoxServer
         public override async Task PostProcess(GlobalContext globalContext)
         {
             // Unlike PreProcess, this does not check Logging.Enabled; WriteLog does not check it
-            // either.
+            // either. A request that PreProcess did not time has no stopwatch and no duration.
+            string? correlationId = globalContext.FoxWebContext!.GetCorrelationId();
             if (globalContext.Server.Middleware.Logging.Options.Responses)
             {
-                LogResponse(globalContext.HttpContext, globalContext.Server);
+                LogResponse(globalContext.HttpContext, globalContext.Server, correlationId);
             }
             if (globalContext.Server.Middleware.Logging.Options.Performance)
             {
-                LogPerformance(globalContext.HttpContext, globalContext.Server);
+                globalContext.FoxWebContext.Items.TryGetValue(STOPWATCH_KEY, out object stopwatch);
+                LogPerformance(globalContext.HttpContext, globalContext.Server, correlationId, stopwatch as Stopwatch);
             }
             if (_next != null)
             {
@@ -101,11 +105,11 @@ namespace FoxServer
 
 
 
-        private void LogRequest(HttpListenerContext context, Server server)
+        private void LogRequest(HttpListenerContext context, Server server, string? correlationId)
         {
             var entry = new LogEntry
             {
-                CorrelationId = _correlationId,
+                CorrelationId = correlationId,
                 Timestamp = DateTimeOffset.Now,
                 Type = "Request",
                 Method = context.Request.HttpMethod,
@@ -117,11 +121,11 @@ namespace FoxServer
             WriteLog(entry, server);
         }
 
-        private void LogResponse(HttpListenerContext context, Server server)
+        private void LogResponse(HttpListenerContext context, Server server, string? correlationId)
         {
             var entry = new LogEntry
             {
-                CorrelationId = _correlationId,
+                CorrelationId = correlationId,
                 Timestamp = DateTimeOffset.Now,
                 Type = "Response",
                 Level = LogLevel.INFO,
@@ -136,11 +140,11 @@ namespace FoxServer
 
 
 
-        private void LogError(HttpListenerContext context, Exception ex, Server server)
+        private void LogError(HttpListenerContext context, Exception ex, Server server, string? correlationId)
         {
             var entry = new LogEntry
             {
-                CorrelationId = _correlationId,
+                CorrelationId = correlationId,
                 Timestamp = DateTimeOffset.Now,
                 Type = "Error",
                 Message = ex.Message,
@@ -150,18 +154,18 @@ namespace FoxServer
             WriteLog(entry, server);
         }
 
-        public void LogPerformance(HttpListenerContext context, Server server)
+        public void LogPerformance(HttpListenerContext context, Server server, string? correlationId, Stopwatch? stopwatch)
         {
             try
             {
-                _stopwatch.Stop();
+                stopwatch?.Stop();
                 var entry = new LogEntry
                 {
-                    CorrelationId = _correlationId,
+                    CorrelationId = correlationId,
                     Timestamp = DateTimeOffset.Now,
                     Type = "Performance",
                     Level = LogLevel.INFO,
-                    Duration = _stopwatch.ElapsedMilliseconds,
+                    Duration = stopwatch?.ElapsedMilliseconds,
                     Path = context.Request.Url.PathAndQuery,
                     StatusCode = context.Response.StatusCode,
                     IsAuthenticated = context.User?.Identity?.IsAuthenticated ?? false,
@@ -338,7 +342,7 @@ namespace FoxServer
             var headers = new Dictionary<string, string>();
             foreach (string key in request.Headers.AllKeys)
             {
-                headers.Add(key, request.Headers[key]);
+                headers.Add(key, IsSensitiveHeader(key) ? "[redacted]" : request.Headers[key]);
             }
             return headers;
         }
@@ -348,9 +352,14 @@ namespace FoxServer
             var headers = new Dictionary<string, string>();
             foreach (string key in response.Headers.AllKeys)
             {
-                headers.Add(key, response.Headers[key]);
+                headers.Add(key, IsSensitiveHeader(key) ? "[redacted]" : response.Headers[key]);
             }
             return headers;
+        }
+
+        private static bool IsSensitiveHeader(string key)
+        {
+            return Array.Exists(SENSITIVE_HEADERS, name => string.Equals(name, key, StringComparison.OrdinalIgnoreCase));
         }
 
         private void CompressOldLogs(string path)

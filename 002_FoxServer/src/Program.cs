@@ -101,9 +101,10 @@ namespace FoxServer
             {
                 string executablePath = Assembly.GetExecutingAssembly().Location;
                 // The spaces after "binPath=" and "start=" are part of the syntax sc requires. The
-                // quotes keep the executable path together as one argument when it contains
-                // spaces.
-                string command = $@"sc create FoxServer binPath= ""{executablePath} --service"" start= auto";
+                // outer quotes keep binPath as one argument to sc; the escaped inner quotes register
+                // the executable path quoted, so a path with spaces is not split by the service
+                // manager.
+                string command = $@"sc create FoxServer binPath= """"{executablePath}"" --service"" start= auto";
                 
                 // Process.Start does not wait for sc to finish and does not check its exit code,
                 // so the success message appears even if sc fails.
@@ -231,7 +232,7 @@ namespace FoxServer
 
         /// <summary>
         /// OnStart must return quickly to the Service Control Manager, so the server runs on a
-        /// background task. Failures on that task are only logged and do not stop the service.
+        /// background task. A failure on that task is logged and stops the service.
         /// </summary>
         protected override void OnStart(string[] args)
         {
@@ -254,6 +255,7 @@ namespace FoxServer
                         Logger.LogError(ex.StackTrace);
                         
                         Logger.LogError("FoxServer will attempt graceful shutdown due to critical error");
+                        Stop();
                     }
                 });
                 

@@ -50,10 +50,10 @@ namespace FoxServer
             {
                 if (DateTime.Now <= cachedItem.ExpirationTime)
                 {
-                    // A deleted file reports a very old LastWriteTime, so it still counts as a hit
-                    // until it expires.
+                    // A deleted file reports a very old LastWriteTime, so it must also still exist
+                    // to count as a hit.
                     FileInfo fi = new FileInfo(filePath);
-                    if (fi.LastWriteTime <= cachedItem.LastModified)
+                    if (fi.Exists && fi.LastWriteTime <= cachedItem.LastModified)
                     {
                         // Each hit pushes the expiry 30 minutes forward and refreshes the time
                         // that eviction order uses.

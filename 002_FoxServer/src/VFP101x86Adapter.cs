@@ -19,19 +19,19 @@ namespace FoxServer
         private StringBuilder _environment;
         public VFP101x86Adapter()
         {
+            // Takes a snapshot of the VFPA processes that already exist before the engine starts,
+            // so that its own process is the new one.
+            var currentProcesses = Process.GetProcessesByName("VFPA").Select(p => p.Id).ToList();
             _foxApp = new FoxApplicationClass();
-            _processId = GetVFPProcessId();
+            _processId = GetVFPProcessId(currentProcesses);
             _environment = new StringBuilder();
             Logger.LogInfo($"VFP instance initialized with ProcessId: {_processId}");
         }
 
-        private int? GetVFPProcessId()
+        private int? GetVFPProcessId(System.Collections.Generic.List<int> currentProcesses)
         {
             try
             {
-                // Takes a snapshot of the VFPA processes that already exist before searching for
-                // the new one.
-                var currentProcesses = Process.GetProcessesByName("VFPA").ToList();
                 var start = DateTime.Now;
 
                 // Polls every 100 ms for up to 5 seconds; if nothing new appears, the ID stays
@@ -39,9 +39,9 @@ namespace FoxServer
                 while ((DateTime.Now - start).TotalSeconds < 5)
                 {
                     var allProcesses = Process.GetProcessesByName("VFPA").ToList();
-                    // Except compares Process objects by reference, and each lookup returns new
-                    // objects, so every VFPA process counts as new here.
-                    var foxProcess = allProcesses.Except(currentProcesses).FirstOrDefault();
+                    // Processes are compared by ID, because each lookup returns new Process
+                    // objects.
+                    var foxProcess = allProcesses.FirstOrDefault(p => !currentProcesses.Contains(p.Id));
 
                     if (foxProcess != null)
                     {

@@ -27,6 +27,11 @@ namespace FoxServer
         private static DateTime _lastActivityTime;
         private const int IDLE_TIMEOUT_MINUTES = 1;
         private IVFPInstance _currentVfpInstance;
+        /// <summary>
+        /// Held from InitializeGlobals to the end of ProcessTemplate, so one request at a time uses
+        /// _currentVfpInstance.
+        /// </summary>
+        private readonly SemaphoreSlim _requestLock = new SemaphoreSlim(1, 1);
         private int _maxPoolSize;
         private const int CACHE_EXPIRATION_MINUTES = 5;
         private const int MAX_TEMPLATE_SIZE = 1048576; // 1MB
@@ -100,6 +105,10 @@ namespace FoxServer
                                 if (instance != null)
                                 {
                                     instance.Quit();
+                                    lock (_instanceLock)
+                                    {
+                                        _totalInstances--;
+                                    }
                                     Logger.LogInfo($"VFP instance {instance.GetHashCode()} cleaned successfully");
                                 }
                             }
@@ -346,6 +355,11 @@ namespace FoxServer
 
         public async Task InitializeGlobals(HttpListenerContext context, Server server)
         {
+            // Waits no longer than a request waits for a pooled instance.
+            if (!await _requestLock.WaitAsync(TimeSpan.FromSeconds(30)))
+            {
+                throw new TimeoutException("No VFP instances available in pool after 30 seconds.");
+            }
             if (_currentVfpInstance != null)
             {
                 ReleaseVfpInstance(_currentVfpInstance);
@@ -371,6 +385,7 @@ namespace FoxServer
                 LoggingMiddleware.LogError(ex);
                 ReleaseVfpInstance(_currentVfpInstance);
                 _currentVfpInstance = null;
+                _requestLock.Release();
                 throw;
             }
         }
@@ -549,17 +564,24 @@ namespace FoxServer
 
         public string ProcessTemplate(string filePath)
         {
-            _lastActivityTime = DateTime.Now;
+            try
+            {
+                _lastActivityTime = DateTime.Now;
 
-            if (!File.Exists(filePath))
-                throw new FileNotFoundException("Template file not found");
+                if (!File.Exists(filePath))
+                    throw new FileNotFoundException("Template file not found");
 
-            CleanTemplateCache();
-            string template = LoadTemplate(filePath);
-            ValidateTemplate(template);
-            string result = ExecuteVFPCode(template, filePath);
+                CleanTemplateCache();
+                string template = LoadTemplate(filePath);
+                ValidateTemplate(template);
+                string result = ExecuteVFPCode(template, filePath);
 
-            return result;
+                return result;
+            }
+            finally
+            {
+                _requestLock.Release();
+            }
         }
 
         private string LoadTemplate(string filePath)

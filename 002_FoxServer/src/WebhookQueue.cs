@@ -124,10 +124,10 @@ namespace FoxServer
         {
             try
             {
-                // The name is built from the webhook id and local time to the second, and
-                // FileMode.Create overwrites, so two dead letters for the same webhook in the same
-                // second keep only the last.
-                string fileName = $"{message.Webhook.Id}_{DateTime.Now:yyyyMMddHHmmss}.json";
+                // The name is built from the webhook id, local time to the second and the message's
+                // correlation id, so two dead letters for the same webhook in the same second get
+                // separate files.
+                string fileName = $"{message.Webhook.Id}_{DateTime.Now:yyyyMMddHHmmss}_{message.CorrelationId}.json";
                 string fullPath = Path.Combine(_config.Path, "dead-letters", fileName);
                 await Task.Run(() => Directory.CreateDirectory(Path.GetDirectoryName(fullPath)));
                 var json = message.ToJson();

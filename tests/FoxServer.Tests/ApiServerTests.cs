@@ -149,6 +149,9 @@ namespace FoxServer.Tests
             Assert.Equal(HttpStatusCode.OK, me.status);
             Assert.Equal("admin", (string)me.body["data"]["name"]);
             Assert.Equal("admin", (string)me.body["data"]["role"]);
+
+            // A request without a web context skips the token check.
+            Assert.True(await new JWTMiddleware(null, Secret, 600).PreProcess(new GlobalContext()));
         }
 
         [Fact]
@@ -194,8 +197,10 @@ namespace FoxServer.Tests
         {
             Start(format);
             // The login route is public, so the request passes JWT and reaches the logging.
-            await Login(_server.Client, Url("/auth/login"));
+            string token = await Login(_server.Client, Url("/auth/login"));
+            await Send(HttpMethod.Get, "/whoami", token);
             string date = DateTime.Now.ToString("yyyyMMdd");
+            Assert.DoesNotContain(Directory.GetFiles(_logDir), file => File.ReadAllText(file).Contains(token));
             foreach (string type in new[] { "Request", "Response", "Performance" })
             {
                 string[] lines = File.ReadAllLines(Path.Combine(_logDir, $"api_{type}_{date}.log")).Where(l => l != "").ToArray();
@@ -213,6 +218,22 @@ namespace FoxServer.Tests
                     Assert.Contains(type, lines[0]);
                 }
             }
+        }
+
+        [Fact]
+        public async Task OverlappingRequestsAreLoggedUnderTheirOwnCorrelationIds()
+        {
+            Start("json");
+            // The login route is public, so every request reaches the logging.
+            await Task.WhenAll(Enumerable.Range(0, 20).Select(i => Send(HttpMethod.Post, "/auth/login", null, "{\"username\":\"admin\",\"password\":\"secret\"}")));
+
+            string date = DateTime.Now.ToString("yyyyMMdd");
+            string[] Ids(string type) => File.ReadAllLines(Path.Combine(_logDir, $"api_{type}_{date}.log"))
+                .Where(l => l != "").Select(l => (string)JObject.Parse(l)["CorrelationId"]).OrderBy(id => id).ToArray();
+            string[] requests = Ids("Request");
+            Assert.Equal(20, requests.Distinct().Count());
+            Assert.Equal(requests, Ids("Response"));
+            Assert.Equal(requests, Ids("Performance"));
         }
 
         [Fact]

@@ -39,6 +39,9 @@ namespace FoxServer.Tests
                     Assert.Contains("Recreated controller instance: OrdersController", log);
                     Assert.Equal(2, Regex.Matches(log, "Running ApplicationLifecycle.OnStartup").Count);
                     Assert.Contains("Hot reload notification: server 'api' reloaded successfully", log);
+                    // The new shadow copy is loaded, not the assembly of the same name loaded before.
+                    Server api = server.GetServer("api");
+                    Assert.Equal(api.CurrentShadowPath, api.Assembly.Location);
 
                     string url = $"http://localhost:{port}/api";
                     string token = await ApiServerTests.Login(server.Client, url + "/auth/login");

@@ -1,10 +1,13 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -133,9 +136,97 @@ namespace FoxServer.Tests
             Assert.Contains($"SET DEFAULT TO '{_publicDir}'", script);
         }
 
+        [Fact]
+        public async Task OverlappingTemplateRequestsAreAllAnswered()
+        {
+            File.WriteAllText(Path.Combine(_publicDir, "hello.vfp"), "<h1>Hello <%= _GET.Item('name') %></h1>");
+            var responses = await Task.WhenAll(new[] { "Ana", "Bob", "Eva" }.Select(name => _server.Client.GetAsync(Url($"/hello.vfp?name={name}"))));
+            Assert.All(responses, response => Assert.Equal(HttpStatusCode.OK, response.StatusCode));
+        }
+
         public void Dispose()
         {
             _server.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The static file cache and the template runtime's wrappers, without a listener.
+    /// </summary>
+    public class WebServerPartsTests
+    {
+        [Fact]
+        public void DeletedFileIsNoLongerACacheHit()
+        {
+            string file = Path.Combine(TestServer.TempDir(), "gone.css");
+            File.WriteAllText(file, "body {}");
+            StaticFileCache.StoreFile(file, File.ReadAllBytes(file), "text/css");
+            Assert.NotNull(StaticFileCache.GetFile(file));
+            File.Delete(file);
+            Assert.Null(StaticFileCache.GetFile(file));
+        }
+
+        [Theory]
+        [InlineData(typeof(VFP9Adapter))]
+        [InlineData(typeof(VFP101x86Adapter))]
+        [InlineData(typeof(VFP101x64Adapter))]
+        public void AdapterDoesNotTakeAnotherEngineProcessForItsOwn(Type adapterType)
+        {
+            // An engine process that was running before the adapter; the stand-in starts none.
+            string engine = Path.Combine(TestServer.TempDir(), "VFPA");
+            File.Copy("/bin/sleep", engine);
+            using (Process other = Process.Start(engine, "60"))
+            {
+                try
+                {
+                    var adapter = (IVFPInstance)Activator.CreateInstance(adapterType);
+                    Assert.False(adapter.IsHealthy());
+                }
+                finally
+                {
+                    other.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void HealthCheckThatTimesOutKeepsOtherCallsWaiting()
+        {
+            var instance = new SlowInstance();
+            Assert.False(instance.IsHealthy());
+            instance.DoCmd("CLOSE DATABASES ALL");
+            Assert.False(instance.Runtime.Overlapped);
+        }
+
+        /// <summary>
+        /// A runtime whose evaluation outlasts the five-second health check; it notes calls that overlap.
+        /// </summary>
+        private class SlowRuntime : IVFPInstance
+        {
+            private int _calls;
+            public bool Overlapped;
+
+            private void Call(int milliseconds)
+            {
+                Overlapped |= Interlocked.Increment(ref _calls) > 1;
+                Thread.Sleep(milliseconds);
+                Interlocked.Decrement(ref _calls);
+            }
+
+            public object Eval(string expression) { Call(5500); return 2; }
+            public void DoCmd(string command) { Call(0); }
+            public void SetVar(string name, object value) { }
+            public void Quit() { }
+            public bool IsHealthy() { return true; }
+            public string GetEnvironment() { return ""; }
+            public void AppendEnvLine(string environment) { }
+            public void SetVisible(bool visible) { }
+        }
+
+        private class SlowInstance : BaseVFPInstance<SlowRuntime>
+        {
+            public SlowRuntime Runtime => _instance;
+            protected override SlowRuntime CreateInstance() { return new SlowRuntime(); }
         }
     }
 

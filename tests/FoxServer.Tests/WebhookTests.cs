@@ -141,6 +141,17 @@ namespace FoxServer.Tests
         }
 
         [Fact]
+        public async Task DeadLettersOfOneWebhookInTheSameSecondAreAllKept()
+        {
+            var queue = new WebhookQueue(new WebhookQueueConfig { Workers = 0, Path = TestServer.TempDir() }, new WebhookMetrics(),
+                new WebhookLogger(new WebhookLoggerConfig()));
+            var hook = new WebhookSubscriber { Id = "orders-hook", Retries = 1 };
+            await queue.EnqueueDeadLetter(new WebhookMessage(hook, "{\"id\":1}", null));
+            await queue.EnqueueDeadLetter(new WebhookMessage(hook, "{\"id\":2}", null));
+            Assert.Equal(2, queue.GetDeadLetters().Count);
+        }
+
+        [Fact]
         public void FreeTierWithWebhooksStopsTheStart()
         {
             var error = Assert.Throws<LicenseException>(() => new TestServer(ConfigWithWebhooks("CreateOrder")));
