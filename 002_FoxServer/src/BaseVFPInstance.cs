@@ -107,21 +107,30 @@ namespace FoxServer
         }
 
         /// <summary>
-        /// These three calls skip the lock and throw NullReferenceException once Quit has run.
+        /// These three calls throw NullReferenceException once Quit has run.
         /// </summary>
         public string GetEnvironment()
         {
-            return this._instance.GetEnvironment();
+            lock (_instanceLock)
+            {
+                return this._instance.GetEnvironment();
+            }
         }
 
         public void AppendEnvLine(string environment)
         {
-            this._instance.AppendEnvLine(environment);
+            lock (_instanceLock)
+            {
+                this._instance.AppendEnvLine(environment);
+            }
         }
 
         public void SetVisible(bool visible)
         {
-            this._instance.SetVisible(visible);
+            lock (_instanceLock)
+            {
+                this._instance.SetVisible(visible);
+            }
         }
     }
 }

@@ -199,8 +199,7 @@ namespace FoxServer
                     // Registra apenas a DLL nativa (não as Interops)
                     if (!file.Contains("Interop."))
                     {
-                        // A string always contains itself, so this condition is always true.
-                        if (fileName.Contains(fileName))
+                        if (fileName.StartsWith(namespaceName))
                         {
                             if (RegisterDllFromPath(file))
                                 success = true;

@@ -131,17 +131,21 @@ namespace FoxServer
                             Console.WriteLine($"Internal error: {tie.InnerException?.Message}");
                         }
                         // Errors raised inside the backend during initialization go through this
-                        // path and leave no half-initialized instance behind.
+                        // path and leave no half-initialized instance behind; one already created
+                        // is released first.
+                        ReleaseComObject();
                         _instance = null;
                     }
                     catch (System.Runtime.InteropServices.COMException comEx)
                     {
                         FoxServerHelper.GetComExceptionMessage(comEx);
+                        ReleaseComObject();
                         _instance = null;
                     }
                     catch (Exception ex)
                     {
                         Logger.LogError($"Error creating instance of {_namespace}.{_className}: {ex.Message}");
+                        ReleaseComObject();
                         _instance = null;
                     }
                 }

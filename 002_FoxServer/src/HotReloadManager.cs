@@ -129,7 +129,8 @@ namespace FoxServer
             }
 
             // Set new debounce timer
-            var timer = new Timer(_ =>
+            Timer timer = null;
+            timer = new Timer(_ =>
             {
                 try
                 {
@@ -142,10 +143,11 @@ namespace FoxServer
                 finally
                 {
                     // Drops this server's timer entry once the reload attempt has finished, so the
-                    // next change starts from an empty slot.
+                    // next change starts from an empty slot. A newer timer, set by a change during
+                    // the reload, stays.
                     lock (_lockObject)
                     {
-                        if (_debounceTimers.ContainsKey(serverName))
+                        if (_debounceTimers.ContainsKey(serverName) && _debounceTimers[serverName] == timer)
                         {
                             _debounceTimers[serverName].Dispose();
                             _debounceTimers.Remove(serverName);

@@ -214,9 +214,9 @@ namespace FoxServer
 
                         // El cuerpo de la respuesta debe ser un json y contener un atributo data que contenga un json
                         JsonResponse? jsonResponse = JsonConvert.DeserializeObject<JsonResponse>(responseBody);
-                        // The cast throws if "data" is an array or a scalar, and the catch below
-                        // only logs it; a missing "data" gives null and the 406 below.
-                        Newtonsoft.Json.Linq.JObject? jsonBody = (Newtonsoft.Json.Linq.JObject?)(jsonResponse.Data);
+                        // An empty body, or a "data" that is missing, an array or a scalar, gives
+                        // null and the 406 below.
+                        Newtonsoft.Json.Linq.JObject? jsonBody = jsonResponse?.Data as Newtonsoft.Json.Linq.JObject;
 
                         if (jsonBody == null)
                         {

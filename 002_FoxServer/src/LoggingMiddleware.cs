@@ -84,8 +84,9 @@ namespace FoxServer
 
         public override async Task PostProcess(GlobalContext globalContext)
         {
-            // Unlike PreProcess, this does not check Logging.Enabled; WriteLog does not check it
-            // either. A request that PreProcess did not time has no stopwatch and no duration.
+            // Unlike PreProcess, this does not check Logging.Enabled; WriteLog does, so nothing is
+            // written when logging is disabled. A request that PreProcess did not time has no
+            // stopwatch and no duration.
             string? correlationId = globalContext.FoxWebContext!.GetCorrelationId();
             if (globalContext.Server.Middleware.Logging.Options.Responses)
             {
@@ -299,6 +300,8 @@ namespace FoxServer
 
         private void WriteLog(LogEntry entry, Server server)
         {
+            if (!server.Middleware.Logging.Enabled) return;
+
             if (!server.LicenseAllowWhiteLabel)
             {
                 entry.Footer = "Generated with FoxServer";
@@ -311,27 +314,34 @@ namespace FoxServer
             string fileName = $"{filePrefix}_{entry.Type}_{DateTime.Now:yyyyMMdd}.log";
             string fullPath = System.IO.Path.Combine(path, fileName);
 
-            // The size check and rename happen outside the lock, so two threads can both try to
-            // move the same file.
-            if (System.IO.File.Exists(fullPath))
+            // The size check and rename happen under the writers' lock, so only one thread moves
+            // a full file and the others then find the new, small one.
+            lock (_lock)
             {
-                FileInfo fileInfo = new FileInfo(fullPath);
-                if (fileInfo.Length >= MAX_LOG_SIZE)
+                if (System.IO.File.Exists(fullPath))
                 {
-                    // The rotated name has a time down to the second; two rotations within one
-                    // second would collide and make Move throw.
-                    string newFileName = $"{filePrefix}_{entry.Type}_{DateTime.Now.ToString("yyyyMMdd_HHmmss")}.log";
-                    string newFilePath = System.IO.Path.Combine(path, newFileName);
-                    System.IO.File.Move(fullPath, newFilePath);
+                    FileInfo fileInfo = new FileInfo(fullPath);
+                    if (fileInfo.Length >= MAX_LOG_SIZE)
+                    {
+                        // The rotated name has a time down to the millisecond, so two rotations
+                        // within one second do not collide.
+                        string newFileName = $"{filePrefix}_{entry.Type}_{DateTime.Now.ToString("yyyyMMdd_HHmmss_fff")}.log";
+                        string newFilePath = System.IO.Path.Combine(path, newFileName);
+                        System.IO.File.Move(fullPath, newFilePath);
+                    }
                 }
             }
 
             WriteLogToFile(content, fullPath, path);
 
             // Comprimir logs antiguos periódicamente
+            // Under the lock, so requests in the same minute do not compress the same files.
             if (DateTime.Now.Hour == 0 && DateTime.Now.Minute == 0)
             {
-                CompressOldLogs(path);
+                lock (_lock)
+                {
+                    CompressOldLogs(path);
+                }
             }
         }
 

@@ -106,9 +106,16 @@ namespace FoxServer
                 // manager.
                 string command = $@"sc create FoxServer binPath= """"{executablePath}"" --service"" start= auto";
                 
-                // Process.Start does not wait for sc to finish and does not check its exit code,
-                // so the success message appears even if sc fails.
-                Process.Start("cmd.exe", $"/c {command}");
+                // Waits for sc and reports success only when it exits with 0.
+                using (Process process = Process.Start("cmd.exe", $"/c {command}"))
+                {
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
+                    {
+                        ConsoleHelper.WriteError($"Error installing service: sc exited with code {process.ExitCode}");
+                        return;
+                    }
+                }
                 ConsoleHelper.WriteSuccess("Service installed correctly");
             }
             catch (Exception ex)
@@ -127,9 +134,17 @@ namespace FoxServer
 
             try
             {
-                // The same applies here: the uninstall is reported as done before sc completes,
-                // whatever sc returns.
-                Process.Start("sc", "delete FoxServer");
+                // The same applies here: the uninstall is reported as done only when sc exits
+                // with 0.
+                using (Process process = Process.Start("sc", "delete FoxServer"))
+                {
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
+                    {
+                        ConsoleHelper.WriteError($"Error unistalling service: sc exited with code {process.ExitCode}");
+                        return;
+                    }
+                }
                 ConsoleHelper.WriteSuccess("Service uninstalled correctly");
             }
             catch (Exception ex)

@@ -54,7 +54,7 @@ public class ResponseMiddleware : MiddlewareBase
 
                string filePath = globalContext.FoxWebContext.FilePath;
                // The whole file is read into memory before writing; a missing or unreadable file
-               // throws here and lands in the catch block.
+               // throws here and lands in the catch block, which answers 500.
                var    loContent = File.ReadAllBytes( filePath );
 
                globalContext.HttpContext.Response.ContentLength64 = loContent.Length;
@@ -108,9 +108,18 @@ public class ResponseMiddleware : MiddlewareBase
       }
       catch( Exception loEx )
       {
-         // Errors are only logged, not rethrown, so a failed write still reaches the finally block
-         // and closes the response.
+         // Errors are logged, not rethrown, so a failed write still reaches the finally block
+         // and closes the response. When nothing was sent yet, such as for a file that can't be
+         // read, the response becomes a 500 instead of an empty success.
          LoggingMiddleware.LogCriticalError( loEx );
+         try
+         {
+            globalContext.HttpContext.Response.StatusCode = 500;
+         }
+         catch( InvalidOperationException )
+         {
+            // The headers were already sent.
+         }
       }
       finally
       {

@@ -80,9 +80,10 @@ namespace FoxServer
         }
 
         /// <summary>
-        /// Copies server.DllPath into "current" under a millisecond timestamp and returns that
-        /// path. When the file name starts with "Interop.", the companion without the prefix is
-        /// copied as well and registered. Any failure is logged and rethrown to the caller.
+        /// Copies server.DllPath into its namespace folder under "current", with a millisecond
+        /// timestamp, and returns that path. When the file name starts with "Interop.", the
+        /// companion without the prefix is copied as well and registered. Any failure is logged
+        /// and rethrown to the caller.
         /// </summary>
         public string CreateShadowCopy(Server server)
         {
@@ -106,15 +107,12 @@ namespace FoxServer
                     // while an older copy may still be loaded.
                     string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
                     string shadowFileName = $"{Path.GetFileNameWithoutExtension(fileName)}_{timestamp}{Path.GetExtension(fileName)}";
-                    string shadowPath = Path.Combine(_shadowDirectory, "current", shadowFileName);
+                    // Each namespace has its own folder under "current", so the namespace.txt
+                    // that ArchiveOldShadowCopy and Cleanup read back belongs to its copies.
+                    string shadowPath = Path.Combine(_shadowDirectory, "current", server.Namespace, shadowFileName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(shadowPath));
 
-                    // namespace.txt is shared by every copy in "current" and is overwritten on
-                    // each call. ArchiveOldShadowCopy and Cleanup read it back, so it holds
-                    // whatever namespace was written last.
                     this.CreateNamespaceFile(server.Namespace, Path.GetDirectoryName(shadowPath));
-                    // Must run before UpdateMappings, because it reads the previous shadow path
-                    // from _originalToShadowMap for this original.
-                    ArchiveOldShadowCopy(originalDllPath);
 
                     bool isInteropDll = fileName.StartsWith("Interop.", StringComparison.OrdinalIgnoreCase);
                     string originalNativeDllPath=null;
@@ -130,7 +128,7 @@ namespace FoxServer
                         {
                             // Cria o caminho para a cópia sombra da DLL nativa (sem o prefixo "Interop.")
                             string shadowNativeDllName = $"{Path.GetFileNameWithoutExtension(nativeDllName)}_{timestamp}{Path.GetExtension(nativeDllName)}";
-                            shadowNativeDllPath = Path.Combine(_shadowDirectory, "current", shadowNativeDllName);
+                            shadowNativeDllPath = Path.Combine(Path.GetDirectoryName(shadowPath), shadowNativeDllName);
 
                             Logger.LogInfo($"Found native DLL to copy: {originalNativeDllPath}");
                         }
@@ -177,9 +175,14 @@ namespace FoxServer
                         throw new Exception($"Shadow copy size mismatch. Original: {originalSize}, Shadow: {shadowSize}");
                     }
 
+                    // Only a complete new copy replaces the old one. Must run before UpdateMappings,
+                    // because it reads the previous shadow path from _originalToShadowMap for this
+                    // original, and before registering, because it unregisters the whole folder.
+                    ArchiveOldShadowCopy(originalDllPath);
+
 
                     // Registration runs only when a companion was copied. It scans the whole
-                    // "current" folder, not just this pair.
+                    // namespace folder, not just this pair.
                     if (isInteropDll && shadowNativeDllPath!=null)
                     {
                         try
@@ -294,16 +297,21 @@ namespace FoxServer
 
 
                             // The companion's archive name is built from the namespace, not from
-                            // the file name.
-                            archiveFileName = $"{namespaceName}_archived_{DateTime.Now:yyyyMMdd_HHmmss}{Path.GetExtension(oldShadowPath)}";
+                            // the file name, so it carries milliseconds to stay apart from the
+                            // companion archived just before.
+                            archiveFileName = $"{namespaceName}_archived_{DateTime.Now:yyyyMMdd_HHmmss_fff}{Path.GetExtension(oldShadowPath)}";
                             // Drops the first 8 characters ("Interop.") of the old shadow name to
                             // find the companion copied beside it, for example
                             // "Interop.Foo_ts.dll" becomes "Foo_ts.dll".
                             string oldFileName = Path.Combine(workingDir, Path.GetFileName(oldShadowPath).Substring(8));
                             string archivePathFinal = Path.Combine(archiveDir, archiveFileName);
 
-                            File.Move(oldFileName, archivePathFinal);
-                            Logger.LogInfo($"Old native shadow copy archived: {oldFileName} -> {archivePathFinal}");
+                            // Only an Interop copy with its companion has one to move.
+                            if (File.Exists(oldFileName))
+                            {
+                                File.Move(oldFileName, archivePathFinal);
+                                Logger.LogInfo($"Old native shadow copy archived: {oldFileName} -> {archivePathFinal}");
+                            }
 
                             if (!_shadowHistory.ContainsKey(originalDllPath))
                             {

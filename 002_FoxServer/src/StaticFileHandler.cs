@@ -157,13 +157,15 @@ namespace FoxServer
         }
 
         /// <summary>
-        /// Runs without the lock, so a store in progress can leave the size out of step with the
-        /// contents.
+        /// Takes the same lock as StoreFile, so the size stays in step with the contents.
         /// </summary>
         public static void ClearCache()
         {
-            _cache.Clear();
-            _currentCacheSize = 0;
+            lock (_lock)
+            {
+                _cache.Clear();
+                _currentCacheSize = 0;
+            }
         }
 
         public static Dictionary<string, object> GetCacheStats()

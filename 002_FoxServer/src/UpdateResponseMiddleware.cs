@@ -39,14 +39,14 @@ namespace FoxServer
                     var getHeaderMethod = foxResponseType.GetMethod("GetHeader");
 
                     // HasNextHeader and GetHeader are used without a null check, so a response
-                    // class lacking either one fails here and lands in the catch blocks below.
+                    // class lacking either one fails here, and the last catch below answers 500.
                     while ((bool)hasNextHeaderMethod.Invoke(foxServerResponse, null))
                     {
                         var header = (string)getHeaderMethod.Invoke(foxServerResponse, null);
                         // Split the header into a key-value pair
-                        var parts = header.Split('|');
-                        // Each header must read "name|value". Text without a pipe throws
-                        // IndexOutOfRangeException, and anything after a second pipe is dropped.
+                        var parts = header.Split(new[] { '|' }, 2);
+                        // Each header must read "name|value"; the value may hold pipes itself. Text
+                        // without a pipe throws IndexOutOfRangeException.
                         response.Headers.Add(parts[0], parts[1]);
                     }
 
@@ -131,6 +131,12 @@ namespace FoxServer
             catch (Exception ex)//another exception
             {
                 Logger.LogError($"Error: {ex.Message}");
+                // A response that could not be built is a server error, not the backend's success.
+                globalContext.FoxWebContext.StatusCode = 500;
+                globalContext.FoxWebContext.ResponseType = ResponseType.Json;
+                globalContext.FoxWebContext.Data = null;
+                globalContext.FoxWebContext.Status = "error";
+                globalContext.FoxWebContext.Message = "Internal server error";
             }
             finally
             {

@@ -149,7 +149,7 @@ namespace FoxServer
         }
 
         /// <summary>
-        /// Checks that the process is alive and that the server still accepts a command; any
+        /// Checks that the process is alive and that the server still evaluates an expression; any
         /// exception counts as unhealthy.
         /// </summary>
         public bool IsHealthy()
@@ -158,9 +158,11 @@ namespace FoxServer
             try
             {
                 if (!_processId.HasValue) return false;
-                var proc = Process.GetProcessById(_processId.Value);
-                if (proc == null || proc.HasExited) return false;
-                _foxApp.DoCmd("1+1");
+                using (var proc = Process.GetProcessById(_processId.Value))
+                {
+                    if (proc == null || proc.HasExited) return false;
+                }
+                _foxApp.Eval("1+1");
                 return true;
             }
             catch { return false; }

@@ -11,10 +11,10 @@ namespace FoxServer
     public class VFPInstanceFactory
     {
         /// <summary>
-        /// A plain Dictionary, so reads outside the lock can overlap a write inside it; the lock
-        /// only keeps the type from being computed twice.
+        /// A ConcurrentDictionary, so reads outside the lock are safe beside a write inside it; the
+        /// lock only keeps the type from being computed twice.
         /// </summary>
-        private static System.Collections.Generic.Dictionary<PatreonTier, Type> _instanceTypes = new System.Collections.Generic.Dictionary<PatreonTier, Type>();
+        private static ConcurrentDictionary<PatreonTier, Type> _instanceTypes = new ConcurrentDictionary<PatreonTier, Type>();
         private static readonly object _lock = new object();
         private static readonly bool _is64BitProcess = Environment.Is64BitProcess;
         static int i = 0;

@@ -24,6 +24,7 @@ namespace FoxServer
         private static VFPTemplateEngine _instance;
         private PatreonTier _tier;
         private Timer _cleanupTimer;
+        private Timer _monitorTimer;
         private static DateTime _lastActivityTime;
         private const int IDLE_TIMEOUT_MINUTES = 1;
         private IVFPInstance _currentVfpInstance;
@@ -63,7 +64,7 @@ namespace FoxServer
                 TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
 
             var monitorInterval = TimeSpan.FromSeconds(GetMonitorIntervalByTier(tier));
-            new Timer(MonitorPoolState, null, monitorInterval, monitorInterval);
+            _monitorTimer = new Timer(MonitorPoolState, null, monitorInterval, monitorInterval);
         }
 
         ~VFPTemplateEngine()
@@ -147,6 +148,7 @@ namespace FoxServer
 
         private async Task<IVFPInstance> GetVfpInstanceAsync()
         {
+            bool gotLock = false;
             try
             {
                 // Crítico: Verificación inicial de integridad
@@ -165,7 +167,7 @@ namespace FoxServer
                                   $"Pool Count: {_vfpPool.Count} | Total Instances: {_totalInstances} | Tier: {_tier}");
 
                 // Crítico: Timeout en la espera del semáforo
-                bool gotLock = await _poolSemaphore.WaitAsync(TimeSpan.FromSeconds(30));
+                gotLock = await _poolSemaphore.WaitAsync(TimeSpan.FromSeconds(30));
                 if (!gotLock)
                 {
                     throw new TimeoutException("No VFP instances available in pool after 30 seconds.");
@@ -192,14 +194,17 @@ namespace FoxServer
                     // Si no hay instancias reutilizables, crear nueva SOLO si estamos dentro del límite
                     if (!instanceFromPool)
                     {
-                        if (_totalInstances < _maxPoolSize)
+                        lock (_instanceLock)
                         {
-                            _totalInstances++; // Contador preventivo
-                        }
-                        else
-                        {
-                            throw new InvalidOperationException(
-                                $"Cannot create new instance. Max limit ({_maxPoolSize}) reached.");
+                            if (_totalInstances < _maxPoolSize)
+                            {
+                                _totalInstances++; // Contador preventivo
+                            }
+                            else
+                            {
+                                throw new InvalidOperationException(
+                                    $"Cannot create new instance. Max limit ({_maxPoolSize}) reached.");
+                            }
                         }
                     }
                 }
@@ -227,7 +232,8 @@ namespace FoxServer
             }
             catch (Exception ex)
             {
-                if (!(ex is OperationCanceledException))
+                // Only a slot that this call took is given back.
+                if (gotLock && !(ex is OperationCanceledException))
                 {
                     _poolSemaphore.Release();
                 }
@@ -363,6 +369,7 @@ namespace FoxServer
             if (_currentVfpInstance != null)
             {
                 ReleaseVfpInstance(_currentVfpInstance);
+                _currentVfpInstance = null;
             }
 
             try
@@ -698,7 +705,8 @@ namespace FoxServer
                         {
                             string key = HttpUtility.UrlDecode(keyValue[0]);
                             string value = HttpUtility.UrlDecode(keyValue[1]);
-                            formData.Add(key, value);
+                            // A repeated field keeps all its values, comma-separated, as _GET does.
+                            formData[key] = formData.TryGetValue(key, out string previous) ? previous + "," + value : value;
                         }
                     }
                 }
@@ -897,6 +905,9 @@ namespace FoxServer
                     _cleanupTimer = null;
                 }
 
+                _monitorTimer?.Dispose();
+                _monitorTimer = null;
+
                 if (_currentVfpInstance != null)
                 {
                     _currentVfpInstance.Quit();
@@ -970,18 +981,16 @@ namespace FoxServer
 
             try
             {
-                // Método de seguridad: drenar pool manualmente
-                SemaphoreSlim originalSemaphore = _poolSemaphore;
-                _poolSemaphore = new SemaphoreSlim(0);
-
-                // Liberar instancias existentes
+                // Liberar instancias existentes. Instances that requests still hold keep their
+                // semaphore slots and stay counted, and waiters keep the same semaphore.
                 lock (_poolLock)
                 {
-                    int drained = _totalInstances;
+                    int drained = 0;
                     while (_vfpPool.TryDequeue(out var instance))
                     {
                         if (instance != null)
                         {
+                            drained++;
                             try
                             {
                                 instance.Quit();
@@ -992,15 +1001,17 @@ namespace FoxServer
                             }
                         }
                     }
-                    _totalInstances = 0;
+                    lock (_instanceLock)
+                    {
+                        _totalInstances = Math.Max(0, _totalInstances - drained);
+                    }
                     Console.WriteLine($"[RESET-DEBUG] Limpiadas {drained} instancias");
                 }
 
-                // Liberar semáforo anterior
-                originalSemaphore.Dispose();
-
-                // Crear nuevo semáforo fresco
-                _poolSemaphore = new SemaphoreSlim(_maxPoolSize);
+                // Free slots above the pool size are taken back.
+                while (_poolSemaphore.CurrentCount > _maxPoolSize && _poolSemaphore.Wait(0))
+                {
+                }
 
                 // Forzar recolección de basura
                 GC.Collect();
@@ -1023,6 +1034,8 @@ namespace FoxServer
         private void MonitorPoolState(object state)
         {
             bool needsReset = false;
+            // A tick that was already queued when Dispose ran finds no semaphore.
+            if (_poolSemaphore == null) return;
 
             lock (_poolLock)
             {

@@ -132,14 +132,18 @@ namespace FoxServer
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
 
-                using (var fileStream = new FileStream(fullPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
-                using (var writer = new StreamWriter(fileStream, Encoding.UTF8))
+                // One writer at a time, so concurrent appends do not start at the same end offset.
+                lock (_lock)
                 {
-                    await writer.WriteLineAsync(logLine);
-                    await writer.FlushAsync();
-                    // Each line is mirrored to Logger only after the file write succeeds; when the
-                    // write fails, only the error message is sent to Logger.
-                    Logger.LogInfo(logLine);
+                    using (var fileStream = new FileStream(fullPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                    using (var writer = new StreamWriter(fileStream, Encoding.UTF8))
+                    {
+                        writer.WriteLine(logLine);
+                        writer.Flush();
+                        // Each line is mirrored to Logger only after the file write succeeds; when the
+                        // write fails, only the error message is sent to Logger.
+                        Logger.LogInfo(logLine);
+                    }
                 }
             }
             catch (Exception ex)

@@ -189,6 +189,23 @@ namespace FoxServer.Tests
             Assert.Equal("error", (string)broken.body["status"]);
         }
 
+        [Fact]
+        public async Task HeaderTheResponseCannotCarryIsA500Json()
+        {
+            JObject config = ApiConfig(_port, _logDir);
+            JToken api = config["servers"][0];
+            api["dllpath"] = Path.Combine(TestServer.BaseDir, "FoxServer.Tests.dll");
+            api["namespace"] = typeof(Backend.HeadersController).Namespace;
+            api["controllers"][0]["classname"] = nameof(Backend.HeadersController);
+            api["controllers"][0]["endpoints"] = JArray.FromObject(new[] { new { httpmethod = "GET", apiroute = "/note", backendprocedure = "BadHeader", ispublic = true } });
+            api["lifecycle"]["enabled"] = false;
+            _server = new TestServer(config);
+
+            var answer = await Send(HttpMethod.Get, "/note");
+            Assert.Equal(HttpStatusCode.InternalServerError, answer.status);
+            Assert.Equal("error", (string)answer.body["status"]);
+        }
+
         [Theory]
         [InlineData("simple")]
         [InlineData("detailed")]
@@ -221,6 +238,24 @@ namespace FoxServer.Tests
         }
 
         [Fact]
+        public async Task FullLogsAreRotatedWhileRequestsOverlap()
+        {
+            Start();
+            // A request whose logging fails is never answered.
+            _server.Client.Timeout = TimeSpan.FromSeconds(10);
+            string date = DateTime.Now.ToString("yyyyMMdd");
+            for (int round = 0; round < 3; round++)
+            {
+                foreach (string type in new[] { "Request", "Response", "Performance" })
+                {
+                    File.WriteAllBytes(Path.Combine(_logDir, $"api_{type}_{date}.log"), new byte[10485760]);
+                }
+                var answers = await Task.WhenAll(Enumerable.Range(0, 50).Select(i => Send(HttpMethod.Post, "/auth/login", null, "{\"username\":\"admin\",\"password\":\"secret\"}")));
+                Assert.All(answers, answer => Assert.Equal(HttpStatusCode.OK, answer.status));
+            }
+        }
+
+        [Fact]
         public async Task OverlappingRequestsAreLoggedUnderTheirOwnCorrelationIds()
         {
             Start("json");
@@ -249,6 +284,24 @@ namespace FoxServer.Tests
         public void Dispose()
         {
             _server?.Dispose();
+        }
+    }
+}
+
+namespace FoxServer.Tests.Backend
+{
+    // A backend of the tests' own, for a response the stand-in backend never gives.
+    public class FoxServerRequestClass : FoxBackend.FoxServerRequestClass { }
+    public class FoxServerResponseClass : FoxBackend.FoxServerResponseClass { }
+
+    public class HeadersController : FoxBackend.BackendObject
+    {
+        public bool BadHeader(object request, object response)
+        {
+            var foxResponse = (FoxBackend.FoxServerResponseClass)response;
+            foxResponse.AddHeader("X Note", "a header name holds no space");
+            foxResponse.SetBody("{\"status\":\"ok\"}");
+            return true;
         }
     }
 }

@@ -57,6 +57,17 @@ namespace FoxServer.Tests
         }
 
         [Fact]
+        public void ShadowCopiesOfTwoNamespacesKeepTheirOwnNamespace()
+        {
+            var manager = new ShadowCopyManager();
+            string backend = manager.CreateShadowCopy(new Server { DllPath = Path.Combine(TestServer.BaseDir, "FoxBackend.dll"), Namespace = "FoxBackend" });
+            string helper = manager.CreateShadowCopy(new Server { DllPath = Path.Combine(TestServer.BaseDir, "SecurityHelper.dll"), Namespace = "SecurityHelper" });
+            // The file that unregistering reads the namespace from.
+            Assert.Equal("FoxBackend", File.ReadAllText(Path.Combine(Path.GetDirectoryName(backend), "namespace.txt")));
+            Assert.Equal("SecurityHelper", File.ReadAllText(Path.Combine(Path.GetDirectoryName(helper), "namespace.txt")));
+        }
+
+        [Fact]
         public async Task ReloadingServerAnswers503()
         {
             int port = TestServer.FreePort();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -108,7 +109,7 @@ namespace FoxServer.Tests
         }
 
         [Fact]
-        public async Task TemplateEnvironmentHoldsQueryCookiesAndPaths()
+        public async Task TemplateEnvironmentHoldsQueryFormCookiesAndPaths()
         {
             File.WriteAllText(Path.Combine(_publicDir, "hello.vfp"), "<h1>Hello <%= _GET.Item('name') %></h1>");
             var console = new StringWriter();
@@ -121,6 +122,10 @@ namespace FoxServer.Tests
                 var response = await _server.Client.SendAsync(request);
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 Assert.Equal("text/html", response.Content.Headers.ContentType.MediaType);
+
+                // A posted field that is sent twice, as checkboxes are.
+                var form = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("tag", "red"), new KeyValuePair<string, string>("tag", "blue") });
+                Assert.Equal(HttpStatusCode.OK, (await _server.Client.PostAsync(Url("/hello.vfp"), form)).StatusCode);
             }
             finally
             {
@@ -132,6 +137,7 @@ namespace FoxServer.Tests
             Assert.Contains("ProcessTemplate(cTemplate, '", script);
             Assert.Contains("_GET.AddPair('Ana', 'name')", script);
             Assert.Contains("_COOKIE.AddPair('dark', 'theme')", script);
+            Assert.Contains("_POST.AddPair('red,blue', 'tag')", script);
             Assert.Contains("'DOCUMENT_ROOT')", script);
             Assert.Contains($"SET DEFAULT TO '{_publicDir}'", script);
         }
@@ -194,6 +200,8 @@ namespace FoxServer.Tests
         {
             var instance = new SlowInstance();
             Assert.False(instance.IsHealthy());
+            instance.AppendEnvLine("PUBLIC _GET");
+            Assert.False(instance.Runtime.Overlapped);
             instance.DoCmd("CLOSE DATABASES ALL");
             Assert.False(instance.Runtime.Overlapped);
         }
@@ -219,7 +227,7 @@ namespace FoxServer.Tests
             public void Quit() { }
             public bool IsHealthy() { return true; }
             public string GetEnvironment() { return ""; }
-            public void AppendEnvLine(string environment) { }
+            public void AppendEnvLine(string environment) { Call(0); }
             public void SetVisible(bool visible) { }
         }
 
