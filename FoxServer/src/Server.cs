@@ -128,7 +128,7 @@ namespace FoxServer
 		private ApplicationLifecycle _lifecycleInstance;
 		[JsonIgnore]
 		private AppDomain _appDomain;
-		private object _assembyProxy;
+		private object _assemblyProxy;
 
 		// Propriedades para hot reload
 		[JsonIgnore]
@@ -149,8 +149,8 @@ namespace FoxServer
 		[JsonProperty]
 		public object AssemblyProxy
 		{
-			get { return this._assembyProxy; }
-			set { this._assembyProxy = value; }
+			get { return this._assemblyProxy; }
+			set { this._assemblyProxy = value; }
 		}
 
 		/// <summary>
@@ -311,7 +311,7 @@ namespace FoxServer
 					// the same domain.
 					AppDomain.Unload(this._appDomain);
 					this._appDomain = null;
-					this._assembyProxy = null;
+					this._assemblyProxy = null;
 					Logger.LogInfo($"AppDomain unloaded for server: {this.Name}");
 				}
 				catch (Exception ex)

@@ -78,7 +78,7 @@ namespace FoxServer
             await WriteLog("error", logEntry);
         }
 
-        public async Task LogWebhookAttemp(WebhookSubscriber webhook, bool success, int statusCode)
+        public async Task LogWebhookAttempt(WebhookSubscriber webhook, bool success, int statusCode)
         {
             if (!_config.Enabled)
             {

@@ -132,7 +132,7 @@ namespace FoxServer
                         }
 
                         _metrics.TrackDelivery(webhook.Id, response.IsSuccessStatusCode);
-                        await _logger.LogWebhookAttemp(webhook, response.IsSuccessStatusCode, (int)response.StatusCode);
+                        await _logger.LogWebhookAttempt(webhook, response.IsSuccessStatusCode, (int)response.StatusCode);
 
                         if (response.IsSuccessStatusCode)
                         {

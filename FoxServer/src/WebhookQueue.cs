@@ -16,7 +16,7 @@ namespace FoxServer
         private ConcurrentQueue<WebhookMessage> _queue;
         private ConcurrentQueue<WebhookMessage> _deadLetterQueue;
         private List<Task> _workers;
-        private CancellationTokenSource _cancellattionToken;
+        private CancellationTokenSource _cancellationTokenSource;
         private WebhookQueueConfig _config;
         private WebhookMetrics _metrics;
         private WebhookLogger _logger;
@@ -26,7 +26,7 @@ namespace FoxServer
             this._queue = new ConcurrentQueue<WebhookMessage>();
             this._deadLetterQueue = new ConcurrentQueue<WebhookMessage>();
             this._workers = new List<Task>();
-            this._cancellattionToken = new CancellationTokenSource();
+            this._cancellationTokenSource = new CancellationTokenSource();
             this._config = config;
             this._metrics = metrics;
             this._logger = logger;
@@ -44,7 +44,7 @@ namespace FoxServer
             {
                 var worker = Task.Run(async () =>
                 {
-                    while (!_cancellattionToken.Token.IsCancellationRequested)
+                    while (!_cancellationTokenSource.Token.IsCancellationRequested)
                     {
                         await ProcessQueueItem();
                         // The half-second pause keeps an idle worker from spinning on an empty
@@ -191,7 +191,7 @@ namespace FoxServer
 
         private async Task StartCleanupTask()
         {
-            while (!_cancellattionToken.Token.IsCancellationRequested)
+            while (!_cancellationTokenSource.Token.IsCancellationRequested)
             {
                 // The wait comes before the first run, so no files are purged during the first
                 // hour.
@@ -229,7 +229,7 @@ namespace FoxServer
                             // Each purged message is logged as a failed attempt with status code 0
                             // and counted as a failed delivery; if reading or logging throws, the
                             // file is not deleted and is tried again on the next pass.
-                            await _logger.LogWebhookAttemp(message.Webhook, false, 0);
+                            await _logger.LogWebhookAttempt(message.Webhook, false, 0);
 
                             File.Delete(file);
 
