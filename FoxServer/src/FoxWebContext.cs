@@ -37,10 +37,10 @@ namespace FoxServer
         public int StatusCode;
         public string FilePath;
 
-        public FoxWebContext(object _request, object _response, RouteMatch routeMatch, Server server)
+        public FoxWebContext(object request, object response, RouteMatch routeMatch, Server server)
         {
-            Request = _request;
-            Response = _response;
+            Request = request;
+            Response = response;
             this.RouteMatch = routeMatch;
             this.Server = server;
             this.Items = new Dictionary<string, object>();
@@ -96,8 +96,8 @@ namespace FoxServer
                 Server server = this.Server;
                 // The response class is looked up by name inside the server's assembly, as
                 // "<Namespace>.FoxServerResponseClass".
-                Type loStartupType = this.Server.Assembly.GetType($"{server.Namespace}.FoxServerResponseClass");
-                MethodInfo loMethod = loStartupType.GetMethod("GetStatusCode");
+                Type loResponseType = this.Server.Assembly.GetType($"{server.Namespace}.FoxServerResponseClass");
+                MethodInfo loMethod = loResponseType.GetMethod("GetStatusCode");
 
                 if (loMethod == null)
                 {

@@ -25,7 +25,7 @@ namespace FoxServer
         /// </summary>
         private static readonly string[] SENSITIVE_HEADERS = { "Authorization", "Proxy-Authorization", "Cookie", "Set-Cookie" };
 
-        public LoggingMiddleware(IMiddleware _next) : base(_next)
+        public LoggingMiddleware(IMiddleware pNext) : base(pNext)
         {
         }
 
@@ -258,8 +258,8 @@ namespace FoxServer
                 Directory.CreateDirectory(logPath);
             }
 
-            string filePrefix = "FoxServer.log";
-            string fullPath = System.IO.Path.Combine(logPath, filePrefix);
+            string fileName = "FoxServer.log";
+            string fullPath = System.IO.Path.Combine(logPath, fileName);
 
             lock (_lock)
             {
@@ -438,8 +438,8 @@ namespace FoxServer
                 Message = ex.Message,
                 StackTrace = ex.StackTrace
             };
-            string filePrefix = "FoxServer_Error.log";
-            string fullPath = System.IO.Path.Combine(logPath, filePrefix);
+            string fileName = "FoxServer_Error.log";
+            string fullPath = System.IO.Path.Combine(logPath, fileName);
 
             lock (_lock)
             {

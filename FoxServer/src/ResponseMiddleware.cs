@@ -90,18 +90,18 @@ public class ResponseMiddleware : MiddlewareBase
                   };
 
                var json = JsonConvert.SerializeObject( lJsonResponse );
-               var buffer2 = Encoding.UTF8.GetBytes( json );
+               var jsonBuffer = Encoding.UTF8.GetBytes( json );
 
                // Status code and headers must be set before the first write to the output stream,
                // because the headers are sent then.
                globalContext.HttpContext.Response.StatusCode = globalContext.FoxWebContext.StatusCode;
                globalContext.HttpContext.Response.ContentType = "application/json; charset=UTF-8";
-               globalContext.HttpContext.Response.ContentLength64 = buffer2.Length;
+               globalContext.HttpContext.Response.ContentLength64 = jsonBuffer.Length;
 
-               var output2 = globalContext.HttpContext.Response.OutputStream;
+               var jsonOutput = globalContext.HttpContext.Response.OutputStream;
 
-               await output2.WriteAsync( buffer2, 0, buffer2.Length );
-               await output2.FlushAsync();
+               await jsonOutput.WriteAsync( jsonBuffer, 0, jsonBuffer.Length );
+               await jsonOutput.FlushAsync();
 
                break;
          }

@@ -17,12 +17,12 @@ namespace FoxServer
         private static ConcurrentDictionary<PatreonTier, Type> _instanceTypes = new ConcurrentDictionary<PatreonTier, Type>();
         private static readonly object _lock = new object();
         private static readonly bool _is64BitProcess = Environment.Is64BitProcess;
-        static int i = 0;
+        static int _instanceCount = 0;
         public static IVFPInstance CreateInstance(PatreonTier tier)
         {
             Logger.LogInfo($"Creating VFP instance for tier: {tier}");
             // Not incremented atomically, so concurrent calls can log the same count.
-            i++;
+            _instanceCount++;
 
             try
             {
@@ -41,7 +41,7 @@ namespace FoxServer
                 // the engine.
                 IVFPInstance instance = (IVFPInstance)Activator.CreateInstance(_instanceTypes[tier]);
                 Logger.LogInfo($"VFP instance created successfully for tier: {tier}");
-                Console.WriteLine($"POLICIA: Creando la instancia {i} de VFP");
+                Console.WriteLine($"POLICIA: Creando la instancia {_instanceCount} de VFP");
                 return instance;
             }
             catch (Exception ex)

@@ -658,9 +658,9 @@ namespace FoxServer
                 sb.AppendLine("RETURN lcOutput");
 
                 string environment = _currentVfpInstance.GetEnvironment();
-                string Lib = _vfpTemplate.Replace("{ENVIRONMENT}", environment);
+                string library = _vfpTemplate.Replace("{ENVIRONMENT}", environment);
 
-                sb.AppendLine(Lib);
+                sb.AppendLine(library);
 
                 // Establecer variables con DoCmd y SetVar
                 _currentVfpInstance.DoCmd("PUBLIC cTemplate, cScript, cResult");

@@ -11,19 +11,19 @@ namespace FoxServer
 
         public void TrackDelivery(string webhookId, bool success)
         {
-            WebhookStats _stats = _deliveryStats.GetOrAdd(webhookId, new WebhookStats());
+            WebhookStats stats = _deliveryStats.GetOrAdd(webhookId, new WebhookStats());
 
             // The dictionary only protects insertion; the lock keeps concurrent increments on the
             // same stats object from being lost.
-            lock (_stats)
+            lock (stats)
             {
                 if (success)
                 {
-                    _stats.SuccessCount++;
+                    stats.SuccessCount++;
                 }
                 else
                 {
-                    _stats.FailureCount++;
+                    stats.FailureCount++;
                 }
             }
         }

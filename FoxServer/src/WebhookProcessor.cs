@@ -71,12 +71,12 @@ namespace FoxServer
 
                 if (!string.IsNullOrEmpty(webhook.Secret))
                 {
-                    string _secret = Cryptography.Decrypt(webhook.Secret);
+                    string secret = Cryptography.Decrypt(webhook.Secret);
                     // The signed string is CorrelationId, timestamp and payload joined by dots;
                     // receivers must rebuild it with the same webhook-id and webhook-timestamp
                     // header values.
-                    signature = SignPayload(payload, _secret, timestamp, message.CorrelationId);
-                    _secret = null;
+                    signature = SignPayload(payload, secret, timestamp, message.CorrelationId);
+                    secret = null;
                 }
 
                 var request = new HttpRequestMessage(HttpMethod.Post, webhook.Url);
