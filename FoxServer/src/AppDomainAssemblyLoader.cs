@@ -344,8 +344,7 @@ namespace FoxServer
         {
             try
             {
-                string result = $"Cross-domain connectivity OK from {AppDomain.CurrentDomain.FriendlyName}";
-                return result;
+                return $"Cross-domain connectivity OK from {AppDomain.CurrentDomain.FriendlyName}";
             }
             catch (Exception ex)
             {

@@ -80,7 +80,7 @@ namespace FoxServer
             using (var output = new MemoryStream())
             {
                 using (Stream compressor = encoding == "gzip"
-                    ? (Stream)new GZipStream(output, CompressionMode.Compress)
+                    ? new GZipStream(output, CompressionMode.Compress)
                     : new DeflateStream(output, CompressionMode.Compress))
                 {
                     await compressor.WriteAsync(content, 0, content.Length);

@@ -93,10 +93,9 @@ namespace FoxServer
             int nStatusCode;
             try
             {
-                Server server = this.Server;
                 // The response class is looked up by name inside the server's assembly, as
                 // "<Namespace>.FoxServerResponseClass".
-                Type loResponseType = this.Server.Assembly.GetType($"{server.Namespace}.FoxServerResponseClass");
+                Type loResponseType = this.Server.Assembly.GetType($"{this.Server.Namespace}.FoxServerResponseClass");
                 MethodInfo loMethod = loResponseType.GetMethod("GetStatusCode");
 
                 if (loMethod == null)

@@ -363,8 +363,7 @@ namespace FoxServer
                         .Replace('/', '_');
 
                     // Token completo
-                    string jwt = $"{encodedHeader}.{encodedPayload}.{encodedSignature}";
-                    return jwt;
+                    return $"{encodedHeader}.{encodedPayload}.{encodedSignature}";
                 }
             }
             catch (Exception ex)

@@ -188,8 +188,7 @@ namespace FoxServer
                         try
                         {
                             string shadowDir = Path.GetDirectoryName(shadowPath);
-                            var namespaceName = server.Namespace;
-                            ComHelper.RegisterNativeDllsInDirectory(shadowDir, namespaceName);
+                            ComHelper.RegisterNativeDllsInDirectory(shadowDir, server.Namespace);
                             Logger.LogInfo($"COM DLLs registered for shadow copy: {shadowDir}");
                         }
                         catch (Exception ex)

@@ -581,9 +581,7 @@ namespace FoxServer
                 CleanTemplateCache();
                 string template = LoadTemplate(filePath);
                 ValidateTemplate(template);
-                string result = ExecuteVFPCode(template, filePath);
-
-                return result;
+                return ExecuteVFPCode(template, filePath);
             }
             finally
             {
@@ -674,9 +672,7 @@ namespace FoxServer
                 // Ejecutar usando EXECSCRIPT con DoCmd
                 _currentVfpInstance.DoCmd("cResult = EXECSCRIPT(cScript)");
                 object resultObj = _currentVfpInstance.Eval("cResult");
-                string result = resultObj?.ToString() ?? "";
-
-                return result;
+                return resultObj?.ToString() ?? "";
             }
             catch (Exception ex)
             {
