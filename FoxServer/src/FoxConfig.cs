@@ -103,10 +103,7 @@ namespace FoxServer
         [Newtonsoft.Json.JsonProperty("format")]
         public string Format { get; set; }
     }
-}
 
-namespace FoxServer
-{
     /// <summary>
     /// Configuration class for hot reload of an api server's backend
     /// </summary>

@@ -9,8 +9,7 @@ namespace FoxServer
     public class WebhookLogger
     {
         /// <summary>
-        /// Declared but never taken, so concurrent writes to one log file depend only on
-        /// FileShare.ReadWrite with append.
+        /// Taken around each write, so concurrent appends to one log file do not interleave.
         /// </summary>
         private static object _lock = new object();
         private WebhookLoggerConfig _config;
